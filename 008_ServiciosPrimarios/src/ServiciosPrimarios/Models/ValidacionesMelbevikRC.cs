@@ -1,0 +1,151 @@
+using Servicios.zalvaZo.Models;
+using Servicios.zalvaZo.Models.Servicios;
+using ZalvaZo.Comunes.AccesoDatos;
+using ZalvaZo.Comunes.ErrorHandler;
+using System;
+using Microsoft.Extensions.Configuration;
+using Servicios.zalvaZo.Models.ServicioResolucion1164.Models;
+using Servicios.zalvaZo.Models.ServicioProcesarXml.Models.Mapeo;
+using ServiciosPrimarios.Services;
+using ServiciosPrimarios.Models.ServicioCompensacionBDUA;
+
+namespace ServiciosPrimarios.Models
+{
+    /// <summary>
+    /// Input of a query. UsuarioAdres and ClaveAdres carry the ADRES credentials alongside the
+    /// person's data.
+    /// </summary>
+    public class SolicitudServiciosConsulta
+    {
+        public string TipoIdentificacion { get; set; }
+        public string NumeroIdentificacion { get; set; }
+        public string PrimerApellido { get; set; }
+        public string SegundoApellido { get; set; }
+        public string PrimerNombre { get; set; }
+        public string SegundoNombre { get; set; }
+        public int TipoServico { get; set; }
+        public string UsuarioAdres { get; set; }
+        public string ClaveAdres { get; set; }
+    }
+}
+namespace ServiciosPrimarios.Models
+{
+    /// <summary>
+    /// One BDEX lookup result. The name, state, entity, date, type and phonetic fields are filled
+    /// only when the person exists.
+    /// </summary>
+    public class AfiliadoBDEX
+    {
+        public string TipoIdentificacion { get; set; }
+        public string NumeroIdentificacion { get; set; }
+        public int? ExisteAfiliado { get; set; }
+        public string PrimerApellido { get; set; }
+        public string SegundoApellido { get; set; }
+        public string PrimerNombre { get; set; }
+        public string SegundoNombre { get; set; }
+        public int ErrorCodigo { get; set; }
+        public string ErrorMensaje { get; set; }
+        public DateTime? FechaConsulta { get; set; }
+        public string SoporteId { get; set; }
+        public int? PorcentajeSimilitudFonetica { get; set; }
+        public string Estado { get; set; }
+        public string Entidad { get; set; }
+        public DateTime? FechaAfiliacion { get; set; }
+        public string Tipo { get; set; }
+
+        /// <summary>
+        /// CrearAfiliadoBDEX never sets this, so records built by it carry 0.
+        /// </summary>
+        public int Consultado { get; set; }
+
+        /// <summary>
+        /// ErrorCodigo and ErrorMensaje are copied on both paths, so the caller can read the error
+        /// whether or not the person was found.
+        /// </summary>
+        public static AfiliadoBDEX CrearAfiliadoBDEX(string tipoIdentificacion, string numeroIdentificacion,
+                                                int? existeAfiliado, string primerApellido, string segundoApellido,
+                                                string primerNombre, string segundoNombre, string estado,
+                                                string entidad, DateTime? fechaAfiliacion, string tipo,
+                                                int idMensajeError, string mensajeError, DateTime? fechaConsulta,
+                                                string soporteId, int? porcentajeSimilitudFonetica)
+        {
+            // Only a value of exactly 1 counts as found. A null or any other number takes the
+            // short form below.
+            if (existeAfiliado == 1)
+            {
+                return new AfiliadoBDEX
+                {
+                    TipoIdentificacion = tipoIdentificacion,
+                    NumeroIdentificacion = numeroIdentificacion,
+                    ExisteAfiliado = existeAfiliado,
+                    PrimerApellido = primerApellido,
+                    SegundoApellido = segundoApellido,
+                    PrimerNombre = primerNombre,
+                    SegundoNombre = segundoNombre,
+                    Estado = estado,
+                    Entidad = entidad,
+                    FechaAfiliacion = fechaAfiliacion,
+                    Tipo = tipo,
+                    ErrorCodigo = idMensajeError,
+                    ErrorMensaje = mensajeError,
+                    FechaConsulta = fechaConsulta,
+                    SoporteId = soporteId,
+                    PorcentajeSimilitudFonetica = porcentajeSimilitudFonetica
+                };
+            }
+            // Names, Estado, Entidad, FechaAfiliacion, Tipo and PorcentajeSimilitudFonetica stay
+            // null here. An Estado check on this record sees null.
+            return new AfiliadoBDEX
+            {
+                TipoIdentificacion = tipoIdentificacion,
+                NumeroIdentificacion = numeroIdentificacion,
+                ExisteAfiliado = existeAfiliado,
+                ErrorCodigo = idMensajeError,
+                ErrorMensaje = mensajeError,
+                FechaConsulta = fechaConsulta,
+                SoporteId = soporteId
+            };
+        }
+    }
+}
+
+namespace ServiciosPrimarios.Models
+{
+    /// <summary>
+    /// Flat validation result with lower-case property names. Dates and SISBEN values are kept as
+    /// strings.
+    /// </summary>
+    internal class ZalvazoValidacion
+    {
+        public string tipoValidacion { get; set; }
+        public int resultado { get; set; }
+        public string eps { get; set; }
+        public string mensaje { get; set; }
+        public string codigoEPS { get; set; }
+        public string html { get; set; }
+        public bool bloquearParametrosAdres { get; set; }
+
+        public string regimen { get; set; }
+        public string estado { get; set; }
+
+        /// <summary>
+        /// This is a string, unlike the DateTime? FechaAfiliacion in AfiliadoBDEX, so it must be
+        /// converted when moving data between them.
+        /// </summary>
+        public string fechaAfiliacion { get; set; }
+        public string tipoIdentificacion { get; set; }
+        public string numeroIdentificacion { get; set; }
+        public string apellido1 { get; set; }
+        public string apellido2 { get; set; }
+        public string nombre1 { get; set; }
+        public string nombre2 { get; set; }
+        public string nombreMunicipio { get; set; }
+
+        public string tipoAfiliado { get; set; }
+
+        public string nivelSisben { get; set; }
+        public string puntajeSisben { get; set; }
+        public string fichaSisben { get; set; }
+
+    }
+}
