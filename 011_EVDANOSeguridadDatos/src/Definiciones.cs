@@ -17,4 +17,11 @@ namespace EVDANO.Seguridad.Datos
         Actualizar = 1,
         Eliminar = 2,
     }
+
+    /// <summary>
+    /// Tipo de unidad que carga el delegado CargarTiposUnidad.
+    /// </summary>
+    public class TipoUnidad
+    {
+    }
 }

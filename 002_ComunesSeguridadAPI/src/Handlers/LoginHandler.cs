@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using EVDANO.CLib;
-using EVDANO.Seguridad.Servicios;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;

@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Http;
 using NEAppUserManagerHelper = ZalvaZo.Seguridad.API.Helpers.NEAppUserManager;
-using NEIdentityDbContextHelper = global::NEIdentityDbContext;
+using NEIdentityDbContextHelper = ZalvaZo.Seguridad.API.Extensions.NEIdentityDbContext;
 using TokensManagerComunes = Comunes.Seguridad.API.Helpers.TokensManager;
 using TokenProviderComunes = Comunes.Seguridad.API.Models.TokenProvider;
 using ValidateHeaderHandlerComunes = Comunes.Seguridad.API.Helpers.ValidateHeaderHandler;
@@ -134,7 +134,7 @@ public static class ProgramExtensions {
     app.UseAuthentication();
     app.UseAuthorization();
     app.UseSession();
-    app.UseMiddleware<Comunes.Seguridad.API.Helpers.LoginMiddleware>();
+    app.UseMiddleware<global::Comunes.Seguridad.API.Helpers.LoginMiddleware>();
   }
 
   public static void AddZalvaZoAuthentication<T>(this IServiceCollection services, IConfiguration configuration, string title, string version = "v1") where T : class {

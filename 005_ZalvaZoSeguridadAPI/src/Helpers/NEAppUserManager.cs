@@ -96,7 +96,7 @@ public class NEAppUserManager: UserManager<IdentityUser>
     {
         var claimsList = (await base.GetClaimsAsync(user)).ToList();
 
-        var loginToken = _tokensManager.FindToken(new(user.Id));
+        var loginToken = _tokensManager.FindToken(new Guid(user.Id));
         if (loginToken != null)
         {
             // Merge with EF roles, if exists

@@ -4,7 +4,6 @@ using System.Web;
 using Comunes.Seguridad.API.Helpers;
 using Comunes.Seguridad.API.Models;
 using Infraestructura;
-using Infraestructura.Extensions;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 

@@ -58,6 +58,76 @@ namespace Servicios.zalvaZo.Models
         /// <summary>
         /// Cargado con error
         /// </summary>
-        CargadoError
+        CargadoError,
+
+        /// <summary>
+        /// El archivo es inválido
+        /// </summary>
+        ArchivoInvalido,
+
+        /// <summary>
+        /// Archivo en cargue
+        /// </summary>
+        Cargue,
+
+        /// <summary>
+        /// Cargue con error
+        /// </summary>
+        CargueConError,
+
+        /// <summary>
+        /// Archivo validado
+        /// </summary>
+        Validado,
+
+        /// <summary>
+        /// Validado sin errores
+        /// </summary>
+        ValidadoCorrecto,
+
+        /// <summary>
+        /// Validado con errores
+        /// </summary>
+        ValidadoConError,
+
+        /// <summary>
+        /// Enviado a proceso
+        /// </summary>
+        EnProceso,
+
+        /// <summary>
+        /// En ola, pendiente de proceso
+        /// </summary>
+        EnOlaPendiente,
+
+        /// <summary>
+        /// En ola, procesando
+        /// </summary>
+        EnOlaProcesando,
+
+        /// <summary>
+        /// Procesado con errores
+        /// </summary>
+        ProcesadoConErrores,
+
+        /// <summary>
+        /// Lista de respuesta generada
+        /// </summary>
+        RespuestaListaGenerada,
+
+        /// <summary>
+        /// Error al generar la lista de respuesta
+        /// </summary>
+        ErrorRespuestaListaGenerada,
+
+        /// <summary>
+        /// Respuesta descargada
+        /// </summary>
+        RespuestaDescargada,
+
+        /// <summary>
+        /// Pendiente de eliminar
+        /// </summary>
+        PorEliminar
     }
 }

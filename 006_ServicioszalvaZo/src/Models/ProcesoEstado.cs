@@ -24,6 +24,11 @@ namespace Servicios.zalvaZo.Models
         /// <summary>
         /// El proceso ha terminado con error
         /// </summary>
-        Error
+        Error,
+
+        /// <summary>
+        /// El proceso ha terminado con registros en error
+        /// </summary>
+        TerminadoConError
     }
 }
