@@ -257,8 +257,8 @@ namespace EVDANO.CLib.Data {
                         rowBuilder += (separator);
                     }
                     firstCell = false;
-                    if (column.GetType() == typeof(System.DateTime)) {
-                        rowBuilder += (((System.DateTime)row[column.Caption]).ToString("dd/MM/yyyy"));
+                    if (row[column] is System.DateTime fecha) {
+                        rowBuilder += fecha.ToString("dd/MM/yyyy");
                     }
                     else {
                         rowBuilder += (row[column].ToString());
