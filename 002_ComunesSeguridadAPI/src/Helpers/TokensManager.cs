@@ -174,7 +174,7 @@ public class TokensManager : IDisposable
         else
         {
             // This call makes a blocking HTTP request on every successful add.
-            _logger.LogInformation("AddToken {guid} exitoso para el usuario {user}; exp={exp}; userIP={userIP}; ThreadId={ThreadId}; ProcessId={ProcessId}", loginToken.Guid, loginToken.UserName, loginToken.Expiration, Utility.GetPublicIPAddress(), Environment.CurrentManagedThreadId, Environment.ProcessId);
+            _logger.LogInformation("AddToken {guid} exitoso para el usuario {user}; exp={exp}; userIP={userIP}; ThreadId={ThreadId}; ProcessId={ProcessId}", loginToken.Guid, loginToken.UserName, loginToken.Expiration, Utility.GetPublicIPAddress(_configuration), Environment.CurrentManagedThreadId, Environment.ProcessId);
             var json = JsonConvert.SerializeObject(loginToken);
             // The cache entry expires together with the token, so the cache never outlives the
             // session.

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Extensions.Configuration;
 
 namespace Comunes.Seguridad.API.Helpers;
 
@@ -22,16 +23,21 @@ public static class Utility
         return string.Empty;
     }
 
+    /// <summary> Default service that answers the caller's public address </summary>
+    public const string PublicIPAddressUrl = "https://icanhazip.com";
+
     /// <summary> Get the public ip address </summary>
+    /// <param name="configuration">"PublicIPAddressUrl" replaces the default service</param>
     /// <returns></returns>
-    public static string GetPublicIPAddress()
+    public static string GetPublicIPAddress(IConfiguration? configuration = null)
     {
-        // Runs on the thread pool and blocks the caller until the external service answers;
+        var url = configuration?.GetValue("PublicIPAddressUrl", PublicIPAddressUrl) ?? PublicIPAddressUrl;
+        // Runs on the thread pool and blocks the caller until the service answers;
         // exceptions surface wrapped in AggregateException.
         var task = Task.Run<string>(async () =>
         {
             var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, "https://icanhazip.com");
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
             var response = await client.SendAsync(request);
             return (await response.Content.ReadAsStringAsync()).Replace("\\n", "").Trim();
         });

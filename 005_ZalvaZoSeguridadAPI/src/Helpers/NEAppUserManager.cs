@@ -125,7 +125,7 @@ public class NEAppUserManager: UserManager<IdentityUser>
             }
 
             var orgUserIP = userIP;
-            if (userIP == null) userIP = Utility.GetPublicIPAddress();
+            if (userIP == null) userIP = Utility.GetPublicIPAddress(_configuration);
             Logger.LogInformation("In CheckUserPasswordAsync; user={user}; userIP={userIP}; orgUserIP={orgUserIP}", identityUser.UserName, userIP, orgUserIP);
             var loginModel = new LoginModel
             {
@@ -168,7 +168,8 @@ public class NEAppUserManager: UserManager<IdentityUser>
                     }
                     else
                     {
-                        message = result;
+                        // A single message comes as a JSON string (Results.Conflict in ConvertToResult)
+                        message = result.StartsWith('"') ? JsonConvert.DeserializeObject<string>(result)! : result;
                     }
                 }
                 catch { }

@@ -1,5 +1,3 @@
-using ServiciosPrimarios.Services;
-
 namespace ServiciosPrimarios.Models
 {
     public class ResultadoValidacionBDUA

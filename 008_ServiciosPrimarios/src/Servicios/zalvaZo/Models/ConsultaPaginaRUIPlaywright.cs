@@ -70,8 +70,9 @@ namespace Servicios.zalvaZo.Models
             string tipoIDAConsultar = CodigoTipoDocRUI(tipoDocumento.ToUpper());
             // For an unsupported type, CodigoTipoDocRUI returns a message text instead of a code.
             // That text goes through ValidarTipoError here, and every later step runs only while
-            // idError stays 0.
-            var resultado = MensajeError.ValidarTipoError(Convert.ToString(tipoIDAConsultar), false);
+            // idError stays 0. No entry of ValidarTipoError knows that text, so a non-numeric
+            // value is passed as is (code 100).
+            var resultado = MensajeError.ValidarTipoError(Convert.ToString(tipoIDAConsultar), !int.TryParse(tipoIDAConsultar, out _));
             this.idError = resultado.ErrorCodigo;
             this.mensajeErrorDescripcion = resultado.ErrorMensaje;
 

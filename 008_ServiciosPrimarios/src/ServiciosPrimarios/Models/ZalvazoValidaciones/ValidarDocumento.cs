@@ -1,4 +1,3 @@
-using Comunes.Comunes;
 using Servicios.zalvaZo.Models;
 using ServiciosPrimarios.Models.ServicioCompensacionBDUA;
 using System;

@@ -7,7 +7,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using ZalvaZo.Comunes;
-using ZalvaZo.Comunes.Data;
+using Infraestructura.Data;
 using Microsoft.Playwright;
 using EVDANO.CLib;
 using EVDANO.CLib.Data;
@@ -66,12 +66,17 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
         [Column("acl_ParametrosBloqueados")]
         public bool ParametrosBloqueados { get; private set; }
 
-        private readonly ZalvazowsContext dbContext = new ZalvazowsContext();
+        private readonly ZalvaZoWSContext dbContext = new ZalvaZoWSContext();
 
         /// <summary>
         /// Params en la peticion post.
         /// </summary>
         private string paramsPost = "";
+
+        /// <summary>
+        /// Página de login de ADRES. Es un ajuste: quien usa la clase la apunta a otra dirección.
+        /// </summary>
+        public static string UrlLoginAdres { get; set; } = "https://servicios.adres.gov.co/login.aspx";
 
         /// <summary>
         /// Identificador de error en la consulta a la tabla
@@ -130,10 +135,11 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                         almacenClaves.ParametrosBloqueados = Convert.ToBoolean(registros.Rows[0]["acl_ParametrosBloqueados"]);
 
                         // A blocked row still returns its user and decrypted password. Only the
-                        // error code and message mark it as unusable.
+                        // error code and message mark it as unusable. The text is in no entry of
+                        // ValidarTipoError, so it goes as is (code 100).
                         if (almacenClaves.ParametrosBloqueados)
                         {
-                            MensajeError mensaje = MensajeError.ValidarTipoError("Consulta bloqueada hasta que el administrador de claves las configure correctamente", false);
+                            MensajeError mensaje = MensajeError.ValidarTipoError("Consulta bloqueada hasta que el administrador de claves las configure correctamente", true);
                             almacenClaves.ErrorId = mensaje.ErrorCodigo;
                             almacenClaves.ErrorMensaje = mensaje.ErrorMensaje;
                         }
@@ -276,7 +282,7 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                         {
                             // The GET fills the cookies and the html that the POST needs. Both are
                             // passed by ref so the caller keeps the session afterwards.
-                            html = PaginaWeb.HacerGetRequestPaginaWeb("https://servicios.adres.gov.co/login.aspx", "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, ref html, ref cookie, ref httpResponse, ref cookieContainer, false);
+                            html = PaginaWeb.HacerGetRequestPaginaWeb(UrlLoginAdres, "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, ref html, ref cookie, ref httpResponse, ref cookieContainer, false);
 
                             // The downloaded page itself is checked for error text. A non-zero
                             // code locks the stored credentials of query type 1 for this EPS.
@@ -346,7 +352,7 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                             paramsPost = PARAMETROVIEWSTATEGENERATOR + StylesheetManager + CONTENIDOVIEWSTATEGENERATOR + ScriptManager + separadorScriptManager + CONTENIDOVIEWSTATEGENERATOR + EVENTTARGET + EVENTTARGETContent + CONTENIDOVIEWSTATEGENERATOR + EVENTARGUMENT + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATE + VIEWSTATE + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATEGENERATOR + VIEWSTATEGENERATOR + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATEENCRYPTED + CONTENIDOVIEWSTATEGENERATOR + KeyEVENTVALIDATION + EVENTVALIDATION + CONTENIDOVIEWSTATEGENERATOR + KeyUsername + ContenidoUsername + CONTENIDOVIEWSTATEGENERATOR + KeyPassword + ContenidoPassword + CONTENIDOVIEWSTATEGENERATOR + KeyScrollTop + CONTENIDOVIEWSTATEGENERATOR + KeydnnVariable + ContenidodnnVariable + PARAMETROVIEWSTATEGENERATORF;
 
                             // Peticion POST con parámetros
-                            html = PaginaWeb.HacerPostRequestPaginaWeb<string>("https://servicios.adres.gov.co/login.aspx", "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, paramsPost, "https://servicios.adres.gov.co/login.aspx", "multipart/form-data; boundary=----WebKitFormBoundary9N8fE77e2UaVWZix", "no-cache", ref cookie, ref httpResponse, ref cookieContainer, false);
+                            html = PaginaWeb.HacerPostRequestPaginaWeb<string>(UrlLoginAdres, "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, paramsPost, UrlLoginAdres, "multipart/form-data; boundary=----WebKitFormBoundary9N8fE77e2UaVWZix", "no-cache", ref cookie, ref httpResponse, ref cookieContainer, false);
 
                             if (ErrorId != 0)
                             {
@@ -387,7 +393,7 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
         /// </summary>
         public async Task<MensajeError> procesoLoginAdresXmlPlaywrightAsync(string EpsCodigo, string usuarioAdresXml, string claveAdresXml, string ConexionString, IPage page)
         {
-            string loginPage = "https://servicios.adres.gov.co/login.aspx";
+            string loginPage = UrlLoginAdres;
             MensajeError mensajeError = MensajeError.ValidarTipoError("", false);
 
             try
