@@ -7,9 +7,8 @@ using DevExpress.Blazor;
 using DevExpress.Data.Filtering;
 using ZalvaZoWebApp.Models;
 using ZalvaZoWebApp.Services;
-using GestionCertificados.API.Models;
+using Servicios.zalvaZo.Models;
 using Microsoft.Extensions.Logging;
-using Comunes.Servicio.Core.Models.ResultsModels;
 using ComponentesComunLib.Components;
 
 namespace ZalvaZoWebApp.Components;
@@ -46,6 +45,10 @@ public abstract partial class CargueArchivosGridBase<TComponent>
 
     public static readonly IReadOnlyList<string>
         ProcesoEstadoValues = GetProcesoEstadoIntervals();
+
+    // The texts the Estado column shows, for the Grid's filter.
+    private static IReadOnlyList<string> GetProcesoEstadoIntervals() =>
+        Enum.GetValues<ProcesoCargueEstado>().Skip(1).Select(ZalvaZoWebAppService.GetProcesoEstadoText).Distinct().ToList();
 
     /// <summary>
     /// Nullable value so a filter entry can express an unset state, though only true and false are

@@ -567,9 +567,10 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 
 			Logger?.LogInformation("Después de ZalvaZoWebAppService.ProcesarListas; el proceso tomó {watch}; ret={ret}", watch, ret);
 
-			// The popup closes only when every row has no errors and is in ProcesadoConErrores
-			// state; any other state or any error keeps it open and refreshes the grid instead.
-			if (!cargueArchivosList.Any(x => x.Errores.Count > 0 || x.ProcesoEstado != ProcesoCargueEstado.ProcesadoConErrores))
+			// The popup closes only when every row has no errors and is Terminado, the state
+			// IniciarProceso leaves on success; any other state or any error keeps it open and
+			// refreshes the grid instead.
+			if (!cargueArchivosList.Any(x => x.Errores.Count > 0 || x.ProcesoEstado != ProcesoCargueEstado.Terminado))
 			{
 				Canceled = false;
 				// Assigning Visible goes through the setter and CheckVisible, so closing here also

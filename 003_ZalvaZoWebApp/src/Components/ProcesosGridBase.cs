@@ -6,7 +6,6 @@ using DevExpress.Blazor;
 using DevExpress.Blazor.DataGrid.Internal;
 using DevExpress.Data.Filtering;
 using ZalvaZo.Seguridad.API.Services;
-using ComponentesComun.Utilidades;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Configuration;
@@ -15,8 +14,6 @@ using System.Diagnostics;
 using Comunes.Servicio;
 using ZalvaZoWebApp.Services;
 using Servicios.zalvaZo.Models;
-using ComponentesComun.Blazor;
-using ZalvaZo.Comunes.Helpers;
 
 namespace ZalvaZoWebApp.Components
 {
@@ -187,7 +184,7 @@ namespace ZalvaZoWebApp.Components
 
         private void OnRemoveTempFiles(object? state)
         {
-            Utility.RemoveTempFilesAfterDelay(Configuration!.GetValue<string>("Uploads", "")!, "*.*", TimeSpan.FromDays(1));
+            Comunes.Servicio.Helpers.Utility.RemoveTempFilesAfterDelay(Configuration!.GetValue<string>("UploadFiles:Uploads", "")!, "*.*", TimeSpan.FromDays(1));
         }
 
         protected virtual async Task UpdateViewAsync()
@@ -225,7 +222,7 @@ namespace ZalvaZoWebApp.Components
             // run on thread-pool threads, not the renderer's.
             _checkStatusTimer = new System.Threading.Timer(OnCheckCargarArchivosTimer, this, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(seconds));
             // The first temp-file sweep runs 30 seconds after start, then hourly. It passes the
-            // "Uploads" folder, every file pattern and a one-day age.
+            // "UploadFiles:Uploads" folder, every file pattern and a one-day age.
             _checkTempFilesTimer = new System.Threading.Timer(OnRemoveTempFiles, this, TimeSpan.FromSeconds(30), TimeSpan.FromHours(1));
         }
 

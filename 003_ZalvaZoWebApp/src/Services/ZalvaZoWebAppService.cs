@@ -321,9 +321,11 @@ namespace ZalvaZoWebApp.Services
                 cargueArchivosSource.Remove(item);
             }
 
-            Parallel.ForEach(cargueArchivosSource.Where(x => (x.ProcesoEstado == ProcesoCargueEstado.Terminado || x.ProcesoEstado == ProcesoCargueEstado.ValidadoConError) && (x.MasivaList?.Count > 0 || x.Errores.Count > 0)), cargueArchivo =>
+            // FormatoInvalido entries get their error report too, since the grid links it.
+            Parallel.ForEach(cargueArchivosSource.Where(x => (x.ProcesoEstado == ProcesoCargueEstado.Terminado || x.ProcesoEstado == ProcesoCargueEstado.ValidadoConError || x.ProcesoEstado == ProcesoCargueEstado.FormatoInvalido) && (x.MasivaList?.Count > 0 || x.Errores.Count > 0)), cargueArchivo =>
             {
-                cargueArchivo.ConfigureResultado();
+                if (cargueArchivo.ProcesoEstado != ProcesoCargueEstado.FormatoInvalido)
+                    cargueArchivo.ConfigureResultado();
                 if (cargueArchivo.Errores.Count > 0)
                 {
                     string? uploadsPath = Path.GetDirectoryName(cargueArchivo.FullName);

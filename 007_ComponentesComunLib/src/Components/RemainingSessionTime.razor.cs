@@ -93,6 +93,7 @@ public class RemainingSessionTime : Microsoft.AspNetCore.Components.ComponentBas
             }
             else
             {
+                await CheckPing();
                 var loginToken = VerificarPermisos.GetLoginToken(AuthenticationState);
                 if (loginToken != null)
                 {

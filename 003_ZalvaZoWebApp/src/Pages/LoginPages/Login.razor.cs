@@ -141,7 +141,9 @@ namespace ZalvaZoWebApp.Pages.LoginPages
                 string message = ex.InnerException?.InnerException?.Message ??
                                   ex.InnerException?.Message ?? ex.Message;
                 Logger?.LogWarning("Error in Login for user {User}; error={error}; returnUrl={returnUrl}", LoginInfo.UserName, message, returnUrl);
-                var messages = message.Replace("<br />","\n").Split('\n').Distinct();
+                // A refusal without text (a wrong password) still gets a message, so the form is enabled again.
+                var messages = message.Replace("<br />","\n").Split('\n').Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()
+                    .DefaultIfEmpty("No se pudo iniciar la sesión. Verifique su contraseña.");
                 ResultMessageList.AddRange(messages);
                 foreach (var msg in messages)
                 {
