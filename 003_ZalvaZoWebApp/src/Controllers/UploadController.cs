@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 
@@ -5,9 +6,9 @@ namespace ZalvaZoWebApp.Controllers
 {
     /// <summary>
     /// Recibe por partes los archivos que envía el control de cargue (UploadFile) y los arma en
-    /// "&lt;guid&gt;.tmp" dentro de la carpeta UploadFiles:Uploads. Anónimo: el control envía las partes
-    /// desde el servidor, sin las cookies del navegador.
+    /// "&lt;guid&gt;.tmp" dentro de la carpeta UploadFiles:Uploads.
     /// </summary>
+    [Authorize]
     [Route("api/[controller]/[action]")]
     public class UploadController(IConfiguration configuration, IWebHostEnvironment hostingEnvironment, ILogger<UploadController> logger) : ControllerBase
     {

@@ -1,7 +1,5 @@
 // Stand-in for DevExpress Blazor's upload types (UploadFileInfo, FileUpload*EventArgs) and the
 // DevExpress.Blazor.Upload.Internal namespace: only what this project uses.
-using Microsoft.AspNetCore.Components.Forms;
-
 namespace DevExpress.Blazor
 {
     /// <summary>A file the user picked: Guid names it on the server ("&lt;Guid&gt;.tmp" in the upload endpoint).</summary>
@@ -42,16 +40,17 @@ namespace DevExpress.Blazor
 
 namespace DevExpress.Blazor.Upload.Internal
 {
-    /// <summary>The "chunkMetadata" form field sent with each chunk.</summary>
-    public record ChunkMetadata(string FileGuid, string FileName, int Index, int TotalCount, long FileSize);
+    /// <summary>A file the user picked, as the browser describes it.</summary>
+    public record SelectedFile(string Name, long Size, string Type);
+
+    /// <summary>What the browser sends after a pick: to Url, in ChunkSize pieces, the files with a Guid (null: not sent).</summary>
+    public record UploadStart(string Url, int ChunkSize, string?[] Guids);
 
     /// <summary>One file in the upload list and its upload state.</summary>
-    internal sealed class UploadFileItem(UploadFileInfo info, IBrowserFile file, string? invalidReason)
+    internal sealed class UploadFileItem(UploadFileInfo info, string? invalidReason)
     {
         public UploadFileInfo Info { get; } = info;
-        public IBrowserFile File { get; } = file;
         public string? InvalidReason { get; } = invalidReason;
-        public CancellationTokenSource? Cancellation { get; set; }
         public bool Uploading { get; set; }
         public bool Failed { get; set; }
         public int Percent { get; set; }

@@ -57,6 +57,8 @@ public class SitioWebTests(SitioWeb sitio) : IClassFixture<SitioWeb>
         Assert.Equal(sitio.Url + "/Login", pagina.Url);
         await pagina.GotoAsync(sitio.Url + "/DescargarLogResultados?resultadoId=" + Guid.NewGuid() + "&tipoCertificado=1");
         Assert.StartsWith(sitio.Url + "/Login", pagina.Url);
+        var cargue = await pagina.APIRequest.PostAsync(sitio.Url + "/api/Upload/UploadChunkFile/", new() { MaxRedirects = 0 });
+        Assert.StartsWith(sitio.Url + "/Login", cargue.Headers["location"]);
         pagina = await sitio.Abrir("/Login");
 
         await pagina.ClickAsync("button[type=submit]");
