@@ -58,11 +58,3 @@ namespace BlazorPro.Spinkit
         }
     }
 }
-
-// Some files import the namespace spelled "BlazorPro.SpinKit"; it holds no component of its own, so both
-// spellings compile without making SpinLoader ambiguous.
-namespace BlazorPro.SpinKit
-{
-    /// <summary>Names the spinner kinds of this stand-in; only Chase exists.</summary>
-    public enum SpinnerKind { Chase }
-}
