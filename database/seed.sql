@@ -55,3 +55,8 @@ VALUES ('10.1.2.3', 1), ('10.20.0.1-10.20.0.50', 1), ('10.9.9.9', 0);
 
 INSERT INTO dbo.par_Parametro (par_GrupoParametro, par_Parametro, par_Valor)
 VALUES ('Consulta', 'TiempoCacheAfiliacionBDUA', '24'), ('Consulta', 'TiempoCacheRUI', '24');
+
+-- DANE codes of the places where the people of the registry stand-in live (stubs/RegistrosWeb/datos.json).
+INSERT INTO dbo.dan_Dane (dan_DepartamentoCodigo, dan_DepartamentoNombre, dan_MunicipioCodigo, dan_MunicipioNombre)
+VALUES ('05', N'ANTIOQUIA', '05001', N'MEDELLÍN'), ('76', N'VALLE DEL CAUCA', '76001', N'CALI'),
+    ('08', N'ATLÁNTICO', '08001', N'BARRANQUILLA');

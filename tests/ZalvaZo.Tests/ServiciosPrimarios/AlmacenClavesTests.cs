@@ -8,11 +8,17 @@ using Servicios.zalvaZo.Models.ServicioBDUA;
 namespace ZalvaZo.Tests.ServiciosPrimarios;
 
 /// <summary>
-/// El almacén de claves EPS (dbo.acl_AlmacenClaves) y el login ADRES por HTTP contra una página
-/// servida en 127.0.0.1 (la dirección de login es un ajuste de la clase).
+/// El almacén de claves EPS (dbo.acl_AlmacenClaves) y el login ADRES por HTTP contra páginas
+/// servidas en 127.0.0.1 (la dirección de login es un ajuste de la clase, compartido con las
+/// pruebas BDEX: por eso van en la misma colección).
 /// </summary>
+[Collection("PortalAdres")]
 public class AlmacenClavesTests
 {
+    /// <summary>Los campos ocultos del formulario de login, como los corta ObtenerDatosHtmlView.</summary>
+    internal const string FormularioLogin = "<form><input type=\"hidden\" name=\"__VIEWSTATE\" value=\"v\" />"
+        + "<input type=\"hidden\" name=\"__VIEWSTATEGENERATOR\" value=\"g\" /><input type=\"hidden\" name=\"__EVENTVALIDATION\" value=\"e\" /></form>";
+
     private static string Eps() => "T" + Random.Shared.Next(10000, 99999);
 
     private static int PuertoLibre()
@@ -24,21 +30,24 @@ public class AlmacenClavesTests
         return puerto;
     }
 
-    /// <summary>Sirve html a una sola petición; sin html, la dirección queda en un puerto cerrado.</summary>
-    private static string Pagina(string? html)
+    /// <summary>Sirve cada página a una petición, en orden; sin páginas, la dirección queda en un puerto cerrado.</summary>
+    internal static string Pagina(params string[]? paginas)
     {
         string url = $"http://127.0.0.1:{PuertoLibre()}/";
-        if (html != null)
+        if (paginas != null)
         {
             var servidor = new HttpListener();
             servidor.Prefixes.Add(url);
             servidor.Start();
             _ = Task.Run(async () =>
             {
-                var contexto = await servidor.GetContextAsync();
-                byte[] cuerpo = Encoding.UTF8.GetBytes(html);
-                await contexto.Response.OutputStream.WriteAsync(cuerpo);
-                contexto.Response.Close();
+                foreach (string html in paginas)
+                {
+                    var contexto = await servidor.GetContextAsync();
+                    byte[] cuerpo = Encoding.UTF8.GetBytes(html);
+                    await contexto.Response.OutputStream.WriteAsync(cuerpo);
+                    contexto.Response.Close();
+                }
                 servidor.Stop();
             });
         }
@@ -73,10 +82,12 @@ public class AlmacenClavesTests
 
     [Theory]
     [InlineData(null, "usuarioXml", 100, "Falló HacerGetRequestPaginaWeb login", false)]
-    [InlineData("<p>Esta cuenta ha sido bloqueada</p>", "usuarioXml", 23, "bloqueada por intentos fallidos", true)]
-    [InlineData("<html>sin formulario</html>", "usuarioXml", 100, "Falló procesoLoginAdresXml login", true)]
+    [InlineData(new[] { "<p>Esta cuenta ha sido bloqueada</p>" }, "usuarioXml", 23, "bloqueada por intentos fallidos", true)]
+    [InlineData(new[] { "<html>sin formulario</html>" }, "usuarioXml", 100, "Falló procesoLoginAdresXml login", true)]
+    [InlineData(new[] { FormularioLogin, "<p>El inicio de sesión ha fallado</p>" }, "usuarioXml", 22, "no son correctos", true)]
+    [InlineData(new[] { FormularioLogin, "<a title=\"Cerrar sesión\">Cerrar sesión</a>" }, "usuarioXml", 0, "", false)]
     [InlineData(null, "", 6, "No se pudo hacer login", false)]
-    public void El_login_ADRES_informa_su_fallo_y_bloquea_las_claves_solo_si_la_pagina_respondio(string? html, string usuario, int codigo, string texto, bool bloquea)
+    public void El_login_ADRES_informa_su_fallo_y_bloquea_las_claves_solo_si_la_pagina_respondio(string[]? html, string usuario, int codigo, string texto, bool bloquea)
     {
         string eps = Eps();
         var almacen = new AlmacenClaves();

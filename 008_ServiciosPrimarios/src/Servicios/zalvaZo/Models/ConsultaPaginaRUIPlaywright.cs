@@ -18,7 +18,10 @@ namespace Servicios.zalvaZo.Models
 
         private string ConexionStringActual = "";
 
-        private const string UrlRUI = "https://ventanillasocial.dnp.gov.co/#servicios";
+        /// <summary>
+        /// Página de consulta RUI. Es un ajuste: quien usa la clase la apunta a otra dirección.
+        /// </summary>
+        public static string UrlRUI { get; set; } = "https://ventanillasocial.dnp.gov.co/#servicios";
 
         /// <summary>
         /// The caller owns the returned browser and must dispose it. The page lives inside that
@@ -363,9 +366,9 @@ namespace Servicios.zalvaZo.Models
                     string? grupoSisbenIV = ExtraerTextoRegex(html, @"Grupo Sisbén IV</div><div[^>]*>(.*?)</div>");
                     string? descripcionGrupoSisbenIV = ExtraerTextoRegex(html, @"background:#1976d2;color:#fff[^>]*>(.*?)</div>");
 
-                    // The municipality is the div that follows the strong tag after "Municipio
-                    // Encuesta:". The text inside that strong tag is read separately on the next
-                    // line.
+                    // The strong tag after "Municipio Encuesta:" holds the municipality and the div
+                    // that follows it holds the department. The two names below hold them the other
+                    // way round, and the DANE lookup and the record below use them that way.
                     string? municipioSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>[^<]*</strong></div><div[^>]*>(.*?)</div>");
                     string? departamentoSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>(.*?)</strong>");
 
@@ -412,8 +415,8 @@ namespace Servicios.zalvaZo.Models
                         genero,
                         ciudad,
                         departamento,
-                        departamentoCodigo,
                         municipioCodigo,
+                        departamentoCodigo,
                         clasificacionRUI,
                         descripcionClasificacionRUI,
                         fuente,
@@ -422,8 +425,8 @@ namespace Servicios.zalvaZo.Models
                         descripcionGrupoSisbenIV,
                         departamentoSisben,
                         municipioSisben,
-                        departamentoSisbenCodigo,
                         municipioSisbenCodigo,
+                        departamentoSisbenCodigo,
                         vigenciaSisben,
                         idError,
                         mensajeErrorDescripcion,

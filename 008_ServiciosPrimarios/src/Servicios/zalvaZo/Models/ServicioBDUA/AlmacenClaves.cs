@@ -354,6 +354,12 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                             // Peticion POST con parámetros
                             html = PaginaWeb.HacerPostRequestPaginaWeb<string>(UrlLoginAdres, "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, paramsPost, UrlLoginAdres, "multipart/form-data; boundary=----WebKitFormBoundary9N8fE77e2UaVWZix", "no-cache", ref cookie, ref httpResponse, ref cookieContainer, false);
 
+                            // The answer to the POST is checked like the page of the GET: a refused
+                            // login shows its error text there.
+                            mensajeError = MensajeError.ValidarTipoError(html, false);
+                            ErrorId = mensajeError.ErrorCodigo;
+                            ErrorMensaje = mensajeError.ErrorMensaje;
+
                             if (ErrorId != 0)
                             {
                                 BloquearParametros(EpsCodigo, 1, ConexionString);
