@@ -101,6 +101,12 @@ public class SendService : ISendService
                 _logger?.LogWarning("Unauthorized user; requestUri={requestUri}", requestUri);
                 throw new Exception($"Esta operación no está autorizada");
             }
+            else if (response.StatusCode != HttpStatusCode.NotFound)
+            {
+                // Any other failure, such as a server error, reaches the caller as an error;
+                // not found stays a missing (default) result.
+                response.EnsureSuccessStatusCode();
+            }
         }
         catch (Exception ex)
         {

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Logging;
 using System;
 
@@ -99,15 +100,25 @@ namespace Comunes.Servicio.Extensions
                 {
                     return Results.NotFound(objResult.Value);
                 }
+                // Any other status code keeps its code and its body.
+                return Results.Json(objResult.Value, statusCode: objResult.StatusCode);
             }
 
-            // Any other status code, or a result without a body, becomes 401.
+            // A result without a body keeps its status code; anything else becomes 401.
+            if (result is IStatusCodeActionResult { StatusCode: int statusCode })
+            {
+                return Results.StatusCode(statusCode);
+            }
             return Results.Unauthorized();
         }
 
         public static bool IsLocalRequest(this HttpContext context)
         {
             //Handle running using the Microsoft.AspNetCore.TestHost and the site being run entirely locally in memory without an actual TCP/IP connection
+            if (context.Connection.RemoteIpAddress == null)
+            {
+                return context.Connection.LocalIpAddress == null;
+            }
             if (context.Connection.RemoteIpAddress.Equals(context.Connection.LocalIpAddress) ||
                 System.Net.IPAddress.IsLoopback(context.Connection.RemoteIpAddress) ||
                 context.Connection.RemoteIpAddress.ToString() == "::1")

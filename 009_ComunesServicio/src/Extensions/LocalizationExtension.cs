@@ -37,8 +37,9 @@ namespace Comunes.Servicio.Extensions
                 // query and cookie. Quality suffixes such as ";q=0.9" stay in the name.
                 options.AddInitialRequestCultureProvider(new CustomRequestCultureProvider(context => {
                     var requestCulture = context.Request.Headers["Accept-Language"].ToString().Split(',').FirstOrDefault();
-                    var userCultureName = string.IsNullOrEmpty(requestCulture) ? cultures[0].Name : requestCulture;
-                    ProviderCultureResult result = new ProviderCultureResult(userCultureName, userCultureName);
+                    // Without the header, the query string, the cookie and then the default culture decide.
+                    if (string.IsNullOrEmpty(requestCulture)) return Task.FromResult<ProviderCultureResult>(null);
+                    ProviderCultureResult result = new ProviderCultureResult(requestCulture, requestCulture);
                     return Task.FromResult(result);
                 }));
             });

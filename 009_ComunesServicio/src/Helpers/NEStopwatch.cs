@@ -17,8 +17,9 @@ namespace Comunes.Servicio.Helpers
             bool showMinutes = showHours || ShowMinutes || (e.TotalMinutes >= 1); // comprobamos si mostramos minutos //
             // Example: 75.5 seconds with both flags off gives "1:15.500s"; 2.3 seconds gives
             // "2.300s".
-            string format = showHours ? @"h\:mm\:ss\.fff" : (showMinutes ? @"m\:ss\.fff" : @"s\.fff"); // Formato de visualización //
-            return e.ToString(format) + "s"; // mostramos el tiempo formateado //
+            // Hours count the whole elapsed time, days included.
+            string format = showHours ? @"\:mm\:ss\.fff" : (showMinutes ? @"m\:ss\.fff" : @"s\.fff"); // Formato de visualización //
+            return (showHours ? ((int)e.TotalHours).ToString() : "") + e.ToString(format) + "s"; // mostramos el tiempo formateado //
         }
         //Sobreescribimos el método StartNew //
         public new static NEStopwatch StartNew()

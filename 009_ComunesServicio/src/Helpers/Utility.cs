@@ -164,6 +164,13 @@ namespace Comunes.Servicio.Helpers
                                 continue;
                             }
 
+                            // Numbers, strings and other plain values that are not Equals differ;
+                            // only objects are compared property by property.
+                            if (item1 is IConvertible || item2 is IConvertible)
+                            {
+                                return false;
+                            }
+
                             if (!AreEqual(item1, item2))
                             {
                                 return false;
@@ -200,7 +207,7 @@ namespace Comunes.Servicio.Helpers
                     {
                         using (var s = File.OpenRead(filePath))
                         {
-                            return System.Security.Cryptography.SHA1.Create().ComputeHash(s);
+                            return System.Security.Cryptography.SHA1.HashData(s);
                         }
                     }
                     else

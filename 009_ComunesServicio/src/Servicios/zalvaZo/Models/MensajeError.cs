@@ -157,6 +157,11 @@ public class MensajeError
             return new MensajeError { ErrorCodigo = 10, ErrorMensaje = "Su token ha caducado Adres. Intente nuevamente" }; 
         }
                 
+        if(htmlError.Contains("Tipo Documentos Obligatorio"))
+        { 
+            return new MensajeError { ErrorCodigo = 14, ErrorMensaje = "Se debe ingresar el tipo de documento para consultar al afiliado." };
+        }  
+
         if(htmlError.Contains("Documentos Obligatorio"))
         { 
             return new MensajeError { ErrorCodigo = 11, ErrorMensaje = "Falló la creación del afiliado BDUA" }; 
@@ -171,11 +176,6 @@ public class MensajeError
         {
             return new MensajeError { ErrorCodigo = 13, ErrorMensaje = "Grupo Familiar consultado no corresponde" };
         }
-                
-        if(htmlError.Contains("Tipo Documentos Obligatorio"))
-        { 
-            return new MensajeError { ErrorCodigo = 14, ErrorMensaje = "Se debe ingresar el tipo de documento para consultar al afiliado." };
-        }  
                 
         if(htmlError.Contains("Error Tipo Documentos ingresados"))
         {
