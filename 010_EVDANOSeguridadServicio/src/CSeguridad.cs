@@ -92,7 +92,7 @@ namespace EVDANO.Seguridad.Servicio {
         public static DataTable getOperacion()
         {
             SqlConnection conexion = CConexion.conexion();
-            SqlCommand comando = new SqlCommand("SELECT OPE_ID,OPE_NOMBRE FROM SEG_OPE_OPERACION WHERE OPE_AUDITAR = 1 ORDER BY OPE_NOMBRE ", conexion);
+            SqlCommand comando = new SqlCommand("SELECT OPE_ID,OPE_NOMBRE FROM SEG_OPE_OPERACION ORDER BY OPE_NOMBRE ", conexion);
             DataTable tabla = new DataTable();
             try
             {

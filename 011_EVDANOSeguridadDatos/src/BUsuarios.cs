@@ -251,7 +251,7 @@ namespace EVDANO.Seguridad.Datos
 				command.Parameters.Add(new SqlParameter("@activo", activo));
 				command.Parameters.Add(new SqlParameter("@unidad", unidad));
 				command.Parameters.Add(new SqlParameter("@usuario", usuarioId));
-				command.Parameters.Add(new SqlParameter("@email", email));
+				command.Parameters.Add(new SqlParameter("@email", email ?? (object)DBNull.Value));
 				command.Parameters.Add(new SqlParameter("@movil", movil ?? (object)DBNull.Value));
 				command.Parameters.Add(new SqlParameter("@cargo", cargo ?? (object)DBNull.Value));
 				command.Parameters.Add(new SqlParameter("@origen", origen));
@@ -280,11 +280,10 @@ namespace EVDANO.Seguridad.Datos
 					}
 
 				}
-				// The commit comes before the audit entry and the notification. If either of those
-				// throws, the catch tries to roll back a committed transaction, swallows that
-				// failure, and reports an error even though the update is saved.
-				transaction.Commit();
+				// The audit entry is written before the commit, so an exception from it lands in
+				// the catch and rolls back the update, as in crearUsuario.
                 CAuditoria.log(EPermiso._4100203, usuarioId.ToString(), login, string.Empty, string.Empty, string.Empty, userId);
+				transaction.Commit();
                 NotificarAccion?.Invoke(UsuarioAcciones.Actualizar, usuarioId, unidad);
             }
 			catch (Exception ex)
@@ -459,9 +458,9 @@ namespace EVDANO.Seguridad.Datos
 				command.Parameters.Add(new SqlParameter("@estado", activo));
 				command.Parameters.Add(new SqlParameter("@nombres", nombre));
 				command.Parameters.Add(new SqlParameter("@unidad", unidad));
-				command.Parameters.Add(new SqlParameter("@email", email));
-				command.Parameters.Add(new SqlParameter("@movil", movil));
-				command.Parameters.Add(new SqlParameter("@cargo", cargo));
+				command.Parameters.Add(new SqlParameter("@email", email ?? (object)DBNull.Value));
+				command.Parameters.Add(new SqlParameter("@movil", movil ?? (object)DBNull.Value));
+				command.Parameters.Add(new SqlParameter("@cargo", cargo ?? (object)DBNull.Value));
 				command.Parameters.Add(new SqlParameter("@documento", string.IsNullOrEmpty(documento) ? DBNull.Value : (object)documento));
 				command.Parameters.Add(new SqlParameter("@campoVerificacion", string.IsNullOrEmpty(campoVerificacion) ? DBNull.Value : (object)campoVerificacion));
 				command.Parameters.Add(new SqlParameter("@origen", origen));
@@ -856,7 +855,8 @@ namespace EVDANO.Seguridad.Datos
 					}
 				}
 				query = query + ultima;
-				where = " And ";
+				if (ultima != "")
+					where = " And ";
 			}
 			//si existen grupos
 			if (grupos.Count > 0)

@@ -160,7 +160,7 @@ namespace EVDANO.CLib.Data {
         /// </summary>
         public static String exportToCsvFile(SqlDataReader reader, String filePath, String separator, Boolean autoHeaders, int capacidad) {
 
-            StreamWriter writer = new StreamWriter(filePath, true, System.Text.Encoding.UTF8);
+            using StreamWriter writer = new StreamWriter(filePath, true, System.Text.Encoding.UTF8);
 
             // Zero or a negative capacity falls back to a 16000-character buffer.
             if (capacidad <= 0) {

@@ -52,6 +52,17 @@ public class BaseDatosSeguridadTests
     }
 
     [Fact]
+    public void La_busqueda_como_texto_filtra_por_grupo_aunque_ningun_modulo_cuente()
+    {
+        string consulta = new BUsuarios().buscarUsuariosString("", "", [0], [2]);
+
+        using var conexion = BaseDatos.Conexion();
+        var ids = CSql.Select(conexion, consulta).AsEnumerable().Select(f => Convert.ToInt32(f[0])).ToList();
+        Assert.Contains(3, ids);
+        Assert.DoesNotContain(1, ids);
+    }
+
+    [Fact]
     public void Autentica_al_usuario_activo_con_sus_modulos_y_operaciones()
     {
         var demo = new CUsuario();

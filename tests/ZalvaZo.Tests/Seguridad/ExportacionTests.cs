@@ -82,6 +82,7 @@ public class ExportacionTests
         {
             Assert.Equal("~/Usuarios.aspx", CXml.searchUrlInSitemap(archivo, "title", "Usuarios"));
             Assert.Equal("~/A.aspx", CXml.searchUrlInSitemap(archivo, "url", "~/A.aspx"));
+            Assert.Null(CXml.searchUrlInSitemap(archivo, "title", "Nadie"));
         }
         finally { File.Delete(archivo); }
     }
