@@ -1,8 +1,7 @@
 -- ZalvaZo database schema (SQL Server, T-SQL): every table and column the code reads or writes.
 -- Security tables are in dbo under their short names (usu_Usuario, gru_Grupo, ...); the legacy
 -- security code (EVDANO.Seguridad.*) names the same tables SEG_XXX_NAME, given here as views over
--- them (its GRU_GRUPO is dbo.gru_Grupo itself, since names ignore case). The consulta schema holds
--- the caches of the registry consults. Batches are separated by GO.
+-- them. The consulta schema holds the caches of the registry consults. Batches are separated by GO.
 
 CREATE SCHEMA consulta
 GO

@@ -232,7 +232,7 @@ namespace EVDANO.Seguridad.Servicio {
                     ON UGR.GRU_ID = PGR.GRU_ID
                     INNER JOIN SEG_USU_USUARIO USU
                     ON USU.USU_ID = UGR.USU_ID
-                    INNER JOIN GRU_GRUPO GRU
+                    INNER JOIN SEG_GRU_GRUPO GRU
                     ON UGR.GRU_ID = GRU.GRU_ID
                     WHERE USU.USU_LOGIN = @usuario AND GRU.GRU_ACTIVO = 1", new SqlParameter("usuario", usuario));
             }
@@ -268,7 +268,7 @@ namespace EVDANO.Seguridad.Servicio {
                     ON UGR.GRU_ID = PGR.GRU_ID
                     INNER JOIN SEG_USU_USUARIO USU
                     ON USU.USU_ID = UGR.USU_ID
-                    INNER JOIN GRU_GRUPO GRU
+                    INNER JOIN SEG_GRU_GRUPO GRU
                     ON UGR.GRU_ID = GRU.GRU_ID
                     WHERE USU.USU_LOGIN = @usuario AND GRU.GRU_ACTIVO = 1", new SqlParameter("usuario", usuario));
             }
