@@ -424,8 +424,18 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 			{
 				IsBussy = true;
 				// IsBussy is set around the service call only; a null service gives an empty list,
-				// so the later null check always passes.
-				List<CargueArchivo>? cargueArchivosList = Service?.ObtenerListaArchivos(ProcesoTipo, archivos, false, this) ?? [];
+				// and a failing call is logged and shown, leaves the list null and goes on to
+				// ResumeVerification, which clears ConvirtiendoArchivos.
+				List<CargueArchivo>? cargueArchivosList = null;
+				try
+				{
+					cargueArchivosList = Service?.ObtenerListaArchivos(ProcesoTipo, archivos, false, this) ?? [];
+				}
+				catch (Exception ex)
+				{
+					Logger?.LogError(ex, "Error");
+					ErrorHandler?.ProcessError(ex);
+				}
 				IsBussy = false;
 
 				if (cargueArchivosList != null)
@@ -562,8 +572,18 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 			Logger?.LogInformation("Antes de ZalvaZoWebAppService.ProcesarListas con {count} registros", cargueArchivosList.Count);
 
 			// ProcesoTipo is taken as non-null because OnOk only starts this thread after checking
-			// it; its Id is cast straight to TipoServicioConsulta.
-			var ret = Service?.ProcesarListas(GuardarSoportes, cargueArchivosList, ((TipoServicioConsulta)ProcesoTipo!.Id)) ?? false;
+			// it; its Id is cast straight to TipoServicioConsulta. A failing call is logged and
+			// shown, and the rows it did not finish keep the popup open below.
+			var ret = false;
+			try
+			{
+				ret = Service?.ProcesarListas(GuardarSoportes, cargueArchivosList, ((TipoServicioConsulta)ProcesoTipo!.Id)) ?? false;
+			}
+			catch (Exception ex)
+			{
+				Logger?.LogError(ex, "Error");
+				ErrorHandler?.ProcessError(ex);
+			}
 
 			Logger?.LogInformation("Después de ZalvaZoWebAppService.ProcesarListas; el proceso tomó {watch}; ret={ret}", watch, ret);
 
@@ -585,6 +605,9 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 				}
 			}
 
+			// Processing is over either way, so Continuar and Cancelar are enabled again while the
+			// popup stays open.
+			CargandoArchivos = false;
 			UpdateView();
 		}
 	}

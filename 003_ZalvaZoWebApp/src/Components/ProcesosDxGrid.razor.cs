@@ -104,7 +104,7 @@ public partial class ProcesosDxGrid : ProcesosGridBase<ProcesosDxGrid>
                 }
             }
         }
-        Logger?.LogDebug("Proceso de comparación para {count} registros tomó {time}; count={count}; TotalCount={TotalCount}", dataGridMock?.Data?.Count, stopwatch.Elapsed, dataGridMock?.TotalCount,count);
+        Logger?.LogDebug("Proceso de comparación para {count} registros tomó {time}; count={count}; TotalCount={TotalCount}", dataGridMock?.Data?.Count, stopwatch.Elapsed, count, dataGridMock?.TotalCount);
     }
 
     protected override void ReloadGrid()

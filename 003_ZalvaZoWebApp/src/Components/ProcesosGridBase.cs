@@ -155,13 +155,16 @@ namespace ZalvaZoWebApp.Components
         {
             var stopwatch = NEStopwatch.StartNew();
             Logger?.LogDebug("B. ReloadGrid() from {origin}; ThreadId={ThreadId}; ProcessId={ProcessId}", origin, Environment.CurrentManagedThreadId, Environment.ProcessId);
-            // A failing ReloadGrid is swallowed so a timer tick cannot throw on a thread-pool
-            // thread. The "A." log line is still written.
+            // A failing ReloadGrid is logged and swallowed so a timer tick cannot throw on a
+            // thread-pool thread. The "A." log line is still written.
             try
             {
                 ReloadGrid();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger?.LogError(ex, "Error en ReloadGrid() from {origin}", origin);
+            }
             Logger?.LogDebug("A. ReloadGrid() from {origin}; ThreadId={ThreadId}; ProcessId={ProcessId}; tiempo={time}", origin, Environment.CurrentManagedThreadId, Environment.ProcessId, stopwatch.Elapsed);
         }
 

@@ -190,6 +190,8 @@ namespace ZalvaZoWebApp.Components
         protected void FileUploadAborted(FileUploadEventArgs fileUploadEventArgs)
         {
             _startedFiles--;
+            // A file that did not arrive whole is not handed on to the parent.
+            PendingFiles.RemoveAll(x => x.Guid == fileUploadEventArgs.FileInfo.Guid);
             // The count is kept per file, so the other uploads still running keep OK disabled.
             CanProcessFiles = _startedFiles == 0;
             Logger?.LogWarning("FileUploadAborted en el archivo {file}; startedFiles={startedFiles}", fileUploadEventArgs.FileInfo.Name, _startedFiles);
@@ -199,6 +201,7 @@ namespace ZalvaZoWebApp.Components
         protected void FileUploadError(FileUploadEventArgs fileUploadEventArgs)
         {
             _startedFiles--;
+            PendingFiles.RemoveAll(x => x.Guid == fileUploadEventArgs.FileInfo.Guid);
             CanProcessFiles = _startedFiles == 0;
             Logger?.LogError("Error en el archivo {file}; startedFiles={startedFiles}", fileUploadEventArgs.FileInfo.Name, _startedFiles);
             InvokeAsync(StateHasChanged);
@@ -243,7 +246,7 @@ namespace ZalvaZoWebApp.Components
         /// </summary>
         protected string GetUploadUrl(string url) => NavigationManager?.ToAbsoluteUri(url).AbsoluteUri ?? string.Empty;
 
-        private void OnOk(MouseEventArgs args)
+        private async Task OnOk(MouseEventArgs args)
         {
             // Canceled is cleared before the check. If uploads are still running, the popup stays
             // open, and a later close still reports the state as not cancelled.
@@ -251,14 +254,16 @@ namespace ZalvaZoWebApp.Components
             if (CanProcessFiles)
             {
                 // Setting Visible runs the close path, which notifies the parent and deletes the
-                // temporaries. VisibleChanged is not raised here.
+                // temporaries; VisibleChanged then tells a two-way binding of the parent.
                 Visible = false;
+                await VisibleChanged.InvokeAsync(Visible);
             }
         }
-        private void OnCancel(MouseEventArgs args)
+        private async Task OnCancel(MouseEventArgs args)
         {
             Canceled = true;
             Visible = false;
+            await VisibleChanged.InvokeAsync(Visible);
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -269,7 +274,7 @@ namespace ZalvaZoWebApp.Components
             builder.AddAttribute(3, "Visible", Visible);
             // A close from the popup itself, such as the header close button, goes through the
             // same close path without changing Canceled.
-            builder.AddAttribute(4, "VisibleChanged", EventCallback.Factory.Create<bool>(this, (bool value) => { Visible = value; }));
+            builder.AddAttribute(4, "VisibleChanged", EventCallback.Factory.Create<bool>(this, async (bool value) => { Visible = value; await VisibleChanged.InvokeAsync(value); }));
             builder.AddAttribute(5, "ChildContent", (RenderFragment)(popupBuilder =>
             {
                 popupBuilder.OpenComponent<DxFormLayout>(6);

@@ -82,10 +82,9 @@ public abstract class ComponentBase<TComponent, TService> : Microsoft.AspNetCore
         }
         Logger?.LogTrace("El cargue de {Name} tomó {TotalElapsedTime}; firstRender={firstRender}; IsBussy={isBussy}",
             typeof(TComponent).Name, TotalElapsedTime, firstRender, isBussy);
-        // After the first render the stopwatch is restarted to time the next cycle; on later
-        // renders it is only reset.
+        // After every render the stopwatch is restarted to time the next cycle.
         if (!firstRender)
-            TotalElapsedTime.Reset();
+            TotalElapsedTime.Restart();
         else
             TotalElapsedTime.Restart();
     }

@@ -14,7 +14,7 @@ public class MensajeAplicacion : Microsoft.AspNetCore.Components.ComponentBase
     private MessageType _messageType = MessageType.Success;
     private Exception _exception;
     private string _message;
-    private string _messageClass;
+    private string _messageClass = "SuccessMessage btn-success";
     private bool _showMessage;
 
     /// <summary>
@@ -26,8 +26,8 @@ public class MensajeAplicacion : Microsoft.AspNetCore.Components.ComponentBase
         get { return _messageType; }
         set
         {
-            // The class only changes when the type changes, so _messageClass stays null until a
-            // type other than the initial Success is assigned.
+            // The class only changes when the type changes; it starts as the class of the initial
+            // Success type.
             if (_messageType != value)
             {
                 _messageType = value;
@@ -95,9 +95,9 @@ public class MensajeAplicacion : Microsoft.AspNetCore.Components.ComponentBase
                 // setting null leaves the current message as it is.
                 MessageType = MessageType.Error;
                 Message = _exception.Message;
-                // The inner exception text, with its stack trace, appears in the secondary line;
-                // it is null when there is no inner exception.
-                SecondaryMessage = _exception.InnerException?.ToString();
+                // The inner exception's message, without its stack trace, appears in the secondary
+                // line; it is null when there is no inner exception.
+                SecondaryMessage = _exception.InnerException?.Message;
                 Logger?.LogError(_exception, "Ha ocurrido un error");
             }
         }

@@ -106,9 +106,9 @@ public class RemainingSessionTime : Microsoft.AspNetCore.Components.ComponentBas
                     // Close to expiry wins over the show setting; otherwise the indicator stays in
                     // the markup but hidden with notVisible.
                     Class = closeToExpiring ? "sessionExpiring" : showExpring ? "sessionOk" : "sessionOk notVisible";
-                    // Near expiry only the seconds component is shown, so 75 seconds left with a
-                    // warning of 90 displays 15s; once expired the value goes negative.
-                    LeftTimeFormatted = closeToExpiring ? $"{validezTokenLabel}: {leftTime.Seconds}s" : showExpring ? $"{validezTokenLabel}: {leftTime:hh\\:mm\\:ss}" : "";
+                    // Near expiry the whole remaining time is shown in seconds, so 75 seconds left
+                    // with a warning of 90 displays 75s; once expired the value goes negative.
+                    LeftTimeFormatted = closeToExpiring ? $"{validezTokenLabel}: {(int)leftTime.TotalSeconds}s" : showExpring ? $"{validezTokenLabel}: {leftTime:hh\\:mm\\:ss}" : "";
                     // Rerenders only when the displayed text changes, not on every tick.
                     if (oldValue != LeftTimeFormatted)
                     {

@@ -43,9 +43,10 @@ public class SitioWeb : IAsyncLifetime
         UrlApi = $"http://127.0.0.1:{puertoApi}/api/";
         Url = $"http://127.0.0.1:{puertoWeb}";
         Iniciar("006_ServicioszalvaZo", "Servicios.zalvaZo", null, $"--Urls=http://127.0.0.1:{puertoApi}");
-        // Partes de 40 bytes: cada archivo de las pruebas llega al cargue en varias partes.
+        // Partes de 40 bytes: cada archivo de las pruebas llega al cargue en varias partes. Sisbén (DNP) queda sin
+        // servicio configurado: su envío al back end falla en el sitio web.
         Iniciar("003_ZalvaZoWebApp", "ZalvaZoWebApp", _salidaWeb, $"--Urls={Url}", $"--ZalvaZoServices:UrlBase={UrlApi}",
-            $"--PublicIPAddressUrl={Url}/Ping", $"--UploadFiles:Uploads={Uploads}", "--UploadFiles:ChunkSize=40");
+            $"--PublicIPAddressUrl={Url}/Ping", $"--UploadFiles:Uploads={Uploads}", "--UploadFiles:ChunkSize=40", "--ZalvaZoServices:Dnp=");
         foreach (var puerto in new[] { puertoApi, puertoWeb })
         {
             for (int i = 0; !await Escucha(puerto); i++)

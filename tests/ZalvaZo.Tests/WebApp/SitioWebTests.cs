@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Web;
 using Microsoft.Playwright;
 using Servicios.zalvaZo.Models;
 using static Microsoft.Playwright.Assertions;
@@ -68,6 +70,16 @@ public class SitioWebTests(SitioWeb sitio) : IClassFixture<SitioWeb>
         await Expect(pagina.Locator(".validation-errors")).ToContainTextAsync("No se pudo iniciar la sesión");
         Assert.StartsWith(sitio.Url + "/Login", pagina.Url);
         await Expect(pagina.Locator("button[type=submit]")).ToBeEnabledAsync();
+    }
+
+    [Fact]
+    public async Task El_ingreso_lleva_a_LoginUser_la_direccion_de_retorno_codificada_escapada_una_vez()
+    {
+        var pagina = await sitio.Abrir("/Login?returnUrl=%2FCargueArchivos");
+        var ingreso = pagina.WaitForRequestAsync(x => x.Url.Contains("/LoginUser?"));
+        await SitioWeb.Ingresar(pagina, "demo", "Demo2026*");
+        var retorno = HttpUtility.ParseQueryString(new Uri((await ingreso).Url).Query)["returnUrl"];
+        Assert.EndsWith("/CargueArchivos", retorno);
     }
 
     [Fact]
@@ -147,6 +159,39 @@ public class SitioWebTests(SitioWeb sitio) : IClassFixture<SitioWeb>
         var json = JsonSerializer.Deserialize<JsonElement[]>(await Descargar(pagina, proceso.Locator("a[title$='Json']")))!;
         Assert.Equal("3001", Assert.Single(json).GetProperty("NumeroIdentificacion").GetString());
         Assert.Contains("Registraduria;CC;3001", await Descargar(pagina, proceso.Locator("a[title$='csv']")));
+    }
+
+    [Fact]
+    public async Task El_archivo_que_no_subio_entero_no_se_valida_y_tras_un_envio_fallido_Cancelar_sigue_habilitado()
+    {
+        var pagina = await SesionDemo();
+        var bueno = Archivo("sisben", "TipoConsulta,TipoIdentificacion,NumeroIdentificacion\nDnp,CC,5001\n");
+        var cortado = Archivo("cortado", "TipoConsulta,TipoIdentificacion,NumeroIdentificacion\nDnp,CC,5002\n");
+        // The second part of "cortado" gets a server error: only its first 40 bytes reach the server.
+        await pagina.RouteAsync("**/api/Upload/UploadChunkFile/", async ruta =>
+        {
+            if (Encoding.UTF8.GetString(ruta.Request.PostDataBuffer ?? []).Contains("_cortado.csv\",\"Index\":1,"))
+                await ruta.FulfillAsync(new() { Status = 500 });
+            else
+                await ruta.ContinueAsync();
+        });
+        await pagina.ClickAsync("button:has-text('Cargar')");
+        await pagina.SelectOptionAsync(".modal select", new SelectOptionValue { Label = "Sisbén (DNP)" });
+        await pagina.ClickAsync(".modal button[title='Cargar archivos']");
+        await pagina.SetInputFilesAsync("input[type=file]", [bueno, cortado]);
+        await Expect(pagina.Locator(".dxbs-upload-file:has-text('Error: 500')")).ToHaveCountAsync(1);
+        await Expect(pagina.Locator(".dxbs-upload-file:has-text('Uploaded')")).ToHaveCountAsync(1);
+        await pagina.ClickAsync("button:has-text('Aceptar')");
+        await Expect(pagina.Locator("button:has-text('Continuar')")).ToBeEnabledAsync(new() { Timeout = 20000 });
+        await Expect(pagina.Locator($".modal tr:has-text('{_prefijo}_sisben')")).ToContainTextAsync("1 registro válido");
+        await Expect(pagina.Locator($".modal tr:has-text('{_prefijo}_cortado')")).ToHaveCountAsync(0);
+
+        // DNP has no service in this site: the row fails, the popup stays open and usable.
+        await pagina.ClickAsync("button:has-text('Continuar')");
+        await Expect(pagina.Locator($".modal tr:has-text('{_prefijo}_sisben')")).ToContainTextAsync("no se encuentra configurado", new() { Timeout = 20000 });
+        await Expect(pagina.Locator(".modal button:has-text('Cancelar')")).ToBeEnabledAsync();
+        await pagina.ClickAsync(".modal button:has-text('Cancelar')");
+        await Expect(pagina.Locator(".modal")).ToHaveCountAsync(0);
     }
 
     [Fact]

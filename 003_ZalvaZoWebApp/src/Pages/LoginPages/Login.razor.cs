@@ -89,8 +89,10 @@ namespace ZalvaZoWebApp.Pages.LoginPages
             CheckEditContext(editContext);
             var returnUrl = NavigationManager.Uri?.Replace(NavigationManager.BaseUri, "").Replace("Login", "") ?? NavigationManager.BaseUri;
             var idx = returnUrl.IndexOf("?returnUrl=");
+            // The query value comes percent-encoded; it is decoded here so the checks below see the
+            // path and it is escaped only once for LoginUser.
             if (idx >= 0)
-                returnUrl = returnUrl.Substring(idx + "?returnUrl=".Length);
+                returnUrl = Uri.UnescapeDataString(returnUrl.Substring(idx + "?returnUrl=".Length));
             if (string.IsNullOrEmpty(returnUrl))
                 returnUrl = NavigationManager.BaseUri;
             else if (returnUrl.StartsWith('/') && !returnUrl.StartsWith("//"))
