@@ -83,10 +83,7 @@ public abstract class ComponentBase<TComponent, TService> : Microsoft.AspNetCore
         Logger?.LogTrace("El cargue de {Name} tomó {TotalElapsedTime}; firstRender={firstRender}; IsBussy={isBussy}",
             typeof(TComponent).Name, TotalElapsedTime, firstRender, isBussy);
         // After every render the stopwatch is restarted to time the next cycle.
-        if (!firstRender)
-            TotalElapsedTime.Restart();
-        else
-            TotalElapsedTime.Restart();
+        TotalElapsedTime.Restart();
     }
 
     protected abstract void RefreshData(bool stateHasChanged);
