@@ -37,7 +37,7 @@ namespace Comunes.Seguridad.API.Extensions
             services.AddSwaggerGen(c =>
             {
                 // Configuración básica de Swagger
-                c.SwaggerDoc(version, new OpenApiInfo { Title = title, Version = "v1" });
+                c.SwaggerDoc(version, new OpenApiInfo { Title = title, Version = version });
 
                 // Configuración para JWT
                 var securitySchema = "Autenticación HTTP Bearer con un token JWT.";
@@ -123,7 +123,7 @@ namespace Comunes.Seguridad.API.Extensions
                 {
                     // When not signed in, the session is cleared and the identity cookie signed
                     // out before the redirect, so stale session data does not remain.
-                    var logger = context.HttpContext.RequestServices.GetService<ILogger>();
+                    var logger = context.HttpContext.RequestServices.GetService<ILoggerFactory>()?.CreateLogger(CookieAuthenticationDefaults.AuthenticationScheme);
                     logger?.LogWarning("Sesión expirada; RedirectUri={RedirectUri}", context.RedirectUri);
 
                     // Clear the session

@@ -175,8 +175,9 @@ namespace Comunes.Seguridad.API.Handlers
                 var expDate = expirationTime > 0 ? sessionStart.AddMinutes(expirationTime) : now;
                 _logger.LogInformation("expTime={expTime}; maxExpTime={maxExpTime}; minTime={minTime}", expDate, now, new DateTime(Math.Min(expDate.Ticks, now.Ticks)));
                 // Example: a 600-minute lifetime starting 22:00 UTC would end 08:00, so it is cut
-                // to 05:00.
-                expDate = new DateTime(Math.Min(expDate.Ticks, now.Ticks));
+                // to 05:00. The result stays UTC, so the token's exp is not shifted by the server's
+                // time zone.
+                expDate = new DateTime(Math.Min(expDate.Ticks, now.Ticks), DateTimeKind.Utc);
 
                 // Only the first configured issuer and audience are written into the token, while
                 // validation accepts any listed one.

@@ -64,8 +64,14 @@ namespace Comunes.Seguridad.API.Helpers
             {
                 if (Logins?.Count > 0)
                 {
-                    var key = Guid.Parse((string)context.Request.Query["key"]!);
-                    var info = Logins[key];
+                    // Una clave que no es un guid, o que no está en Logins (ya usada, vencida o de otra
+                    // instancia), es un inicio de sesión fallido.
+                    if (!Guid.TryParse((string?)context.Request.Query["key"], out var key) || !Logins.TryGetValue(key, out var info))
+                    {
+                        _logger.LogError("Login failed");
+                        context.Response.Redirect("/loginfailed");
+                        return;
+                    }
                     if (signInManager.IsSignedIn(context.User))
                     {
                         if (context.User?.Identity is not null)
@@ -127,11 +133,12 @@ namespace Comunes.Seguridad.API.Helpers
                 var message = "Error in LoginMiddleware.Invoke: " + ex.Message;
                 if (context.Response != null)
                 {
-                    if (context.User?.Identity?.IsAuthenticated == false)
+                    // Una respuesta ya iniciada no admite otro código de estado: el error sigue su curso.
+                    if (context.User?.Identity?.IsAuthenticated == false && !context.Response.HasStarted)
                     {
                         var redirectUrl = context.GetRedirectUrl("Login", _logger);
                         message = "Usuario no autorizado.";
-                        _logger.LogError("Error in LoginMiddleware.Invoke: {message}. Redirect a {redirectUrl}", message, redirectUrl);
+                        _logger.LogError(ex, "Error in LoginMiddleware.Invoke: {message}. Redirect a {redirectUrl}", message, redirectUrl);
                         context.Response.StatusCode = 401;
                         if (path.Contains("/Identity/Account/Login"))
                         {

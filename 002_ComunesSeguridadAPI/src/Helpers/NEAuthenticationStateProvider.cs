@@ -58,9 +58,11 @@ namespace Comunes.Seguridad.API.Helpers
 				// difference is zero or negative.
 				_revalidationInterval = loginToken.Expiration - DateTime.UtcNow;
 			}
-			else
+			// Task.Delay waits whole milliseconds: a token already expired, or expiring within one
+			// millisecond, takes the configured interval as a missing token does.
+			if (_revalidationInterval < TimeSpan.FromMilliseconds(1))
 			{
-				_logger.LogDebug("loginToken is null");
+				_logger.LogDebug("loginToken is null or expired");
 				// Despite the variable name, the setting is read as minutes; zero or negative
 				// values fall back to 30, so 0 gives a 30-minute interval.
 				double segundos = _configuration.GetValue("Session:ExpireSessionMinutes", 30.0);

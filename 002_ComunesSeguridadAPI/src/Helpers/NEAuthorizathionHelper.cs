@@ -53,7 +53,7 @@ namespace Comunes.Seguridad.API.Helpers
 			bool authorized = false;
 			try
 			{
-				string remoteIP = context.Connection.RemoteIpAddress.ToString();
+				string? remoteIP = context.Connection.RemoteIpAddress?.ToString();
 				ClaimsPrincipal principal = context.User;
 				// The address check runs first; if it fails, the module and operation requirements
 				// are never evaluated.
@@ -66,7 +66,7 @@ namespace Comunes.Seguridad.API.Helpers
 						if (requirement is RolesAuthorizationRequirement rolesAuthorization)
 						{
 							// Roles are split by prefix: "M12" gives module 12 and "O7" gives
-							// operation 7; a non-numeric suffix throws FormatException.
+							// operation 7; a non-numeric suffix is skipped.
 							int[] modulos = GetRoles(rolesAuthorization, "M");
 							int[] operaciones = GetRoles(rolesAuthorization, "O");
 							if (modulos.Any())
@@ -127,9 +127,9 @@ namespace Comunes.Seguridad.API.Helpers
 
 		private static bool Autorizado(this IEnumerable<Claim> claims, string prefix, params int[] roles)
 		{
-			// Claim "M5" with prefix "M" yields 5; a claim whose suffix is not numeric makes
-			// int.Parse throw.
-			List<int> userRoles = [.. claims.Where(x => x.Type == ClaimTypes.Role).Where(x => x.Value.StartsWith(prefix)).Select(y => int.Parse(y.Value[prefix.Length..]))];
+			// Claim "M5" with prefix "M" yields 5; a role whose suffix is not numeric (an ordinary
+			// named role such as "Operador") is not a module or operation and is skipped.
+			List<int> userRoles = [.. claims.Where(x => x.Type == ClaimTypes.Role).Where(x => x.Value.StartsWith(prefix) && int.TryParse(x.Value[prefix.Length..], out _)).Select(y => int.Parse(y.Value[prefix.Length..]))];
 			return userRoles.Any() && roles.Any() && roles.Any(x => userRoles.Autorizado(x));
 		}
 
@@ -141,7 +141,9 @@ namespace Comunes.Seguridad.API.Helpers
 
 		private static int[] GetRoles(RolesAuthorizationRequirement rolesAuthorization, string prefix)
 		{
-			return [.. rolesAuthorization.AllowedRoles.Where(x => x.StartsWith(prefix)).Select(y => int.Parse(y[prefix.Length..]))];
+			// A named role (not prefix and number) is no module or operation; the framework's own
+			// role check decides it.
+			return [.. rolesAuthorization.AllowedRoles.Where(x => x.StartsWith(prefix) && int.TryParse(x[prefix.Length..], out _)).Select(y => int.Parse(y[prefix.Length..]))];
 		}
 	}
 }

@@ -202,12 +202,10 @@ public class TokensManager : IDisposable
         {
             return false;
         }
-        // The cache entry is removed only when the in-memory entry existed.
+        // The cache entry is removed even without an in-memory entry (after a restart or on
+        // another node), so FindToken cannot rebuild the session from it.
         var retValue = Tokens.TryRemove(guidString, out LoginToken? loginToken);
-        if (retValue)
-        {
-            _distributedCache.Remove(guidString + _tokenPrefix);
-        }
+        _distributedCache.Remove(guidString + _tokenPrefix);
         _logger.LogInformation("RemoveToken {guid} para el usuario {user}; ret={ret}; ThreadId={ThreadId}; ProcessId={ProcessId}", loginToken?.Guid, loginToken?.UserName, retValue, Environment.CurrentManagedThreadId, Environment.ProcessId);
         return retValue;
     }
@@ -224,8 +222,8 @@ public class TokensManager : IDisposable
 
     public bool RemoveToken(LoginToken loginToken)
     {
-        // The guid constructor throws on a non-guid string.
-        return loginToken.Guid is not null && RemoveToken(new Guid(loginToken.Guid));
+        // An empty or non-guid string has no entry to remove.
+        return Guid.TryParse(loginToken.Guid, out Guid guid) && RemoveToken(guid);
     }
 
     public void ClearTokens()
@@ -351,8 +349,12 @@ public class TokensManager : IDisposable
         {
             _logger.LogInformation("Disposing TokensManager; ThreadId={ThreadId}; ProcessId={ProcessId}",
                                         Environment.CurrentManagedThreadId, Environment.ProcessId);
-            // Clears the static reference so static helpers return null after disposal.
-            GlobalTokensManager = null;
+            // Clears the static reference, when it is still this instance, so static helpers
+            // return null after disposal but keep a newer manager.
+            if (GlobalTokensManager == this)
+            {
+                GlobalTokensManager = null;
+            }
             _disposed = true;
             _timer.Dispose();
             foreach (var item in Tokens)

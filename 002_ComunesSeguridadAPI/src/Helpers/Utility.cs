@@ -36,9 +36,9 @@ public static class Utility
         // exceptions surface wrapped in AggregateException.
         var task = Task.Run<string>(async () =>
         {
-            var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            var response = await client.SendAsync(request);
+            using var client = new HttpClient();
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            using var response = await client.SendAsync(request);
             return (await response.Content.ReadAsStringAsync()).Replace("\\n", "").Trim();
         });
         task.Wait();

@@ -99,8 +99,8 @@ public static class VerificarPermisos<TRol> where TRol : Enum
     public static bool Autorizado(IEnumerable<Claim> claims, string prefix, params TRol[] roles)
     {
         // Role claims with the prefix are parsed to numbers, e.g. "M3" with prefix "M" gives 3; a
-        // non-numeric suffix throws.
-        List<int> userRoles = claims.Where(x => x.Type == ClaimTypes.Role).Where(x => x.Value.StartsWith(prefix)).Select(y => int.Parse(y.Value[prefix.Length..])).ToList();
+        // non-numeric suffix (an ordinary named role) is skipped.
+        List<int> userRoles = claims.Where(x => x.Type == ClaimTypes.Role).Where(x => x.Value.StartsWith(prefix) && int.TryParse(x.Value[prefix.Length..], out _)).Select(y => int.Parse(y.Value[prefix.Length..])).ToList();
         return Autorizado(userRoles, roles.Select(x => Convert.ToInt32(x)));
     }
 
