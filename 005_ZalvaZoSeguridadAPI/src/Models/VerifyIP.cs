@@ -37,7 +37,8 @@ public class VerifyIP : IVerifyIP
         if (_httpContext.HttpContext?.User != null && _httpContext.HttpContext.User.Claims.Any())
         {
             var remoteIp = _httpContext.HttpContext.Connection.RemoteIpAddress!;
-            var remoteIP = remoteIp.ToString();
+            // Without a remote address (in-process or socket hosting) no address check can pass.
+            var remoteIP = remoteIp?.ToString();
             var authorizedIP = _httpContext.HttpContext.User.Claims
                 .FirstOrDefault(x => x.Type == ClaimTypes.Sid)?.Value?.Decrypt(_jwtSettings.SecretKey);
             var userIP = _httpContext.HttpContext.User.Claims.FirstOrDefault(x => x.Type == "UserIP")?.Value?
