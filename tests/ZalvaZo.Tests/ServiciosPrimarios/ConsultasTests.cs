@@ -15,10 +15,10 @@ namespace ZalvaZo.Tests.ServiciosPrimarios;
 [Collection("PortalAdres")]
 public class ConsultasTests
 {
-    private static readonly IConfiguration Configuracion = new ConfigurationBuilder().Build();
+    internal static readonly IConfiguration Configuracion = new ConfigurationBuilder().Build();
 
     /// <summary>Guarda en memoria los soportes que se suben.</summary>
-    private class Soportes : IBlobServices
+    internal class Soportes : IBlobServices
     {
         public Dictionary<string, string> Subidos { get; } = [];
         public Task UploadContentBlobAsync(string content, string filName, string ruta_soporte) => Task.FromResult(Subidos[filName] = content);

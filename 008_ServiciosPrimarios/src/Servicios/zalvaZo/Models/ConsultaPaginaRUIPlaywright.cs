@@ -25,7 +25,7 @@ namespace Servicios.zalvaZo.Models
 
         /// <summary>
         /// The caller owns the returned browser and must dispose it. The page lives inside that
-        /// browser.
+        /// browser, and the Playwright driver that runs it is released when the browser closes.
         /// </summary>
         public static async Task<(IBrowser Browser, IPage Page)> AbrirPaginaRUIAsync()
         {
@@ -34,6 +34,7 @@ namespace Servicios.zalvaZo.Models
             {
                 Headless = true
             });
+            browser.Disconnected += (_, _) => playwright.Dispose();
             var page = await browser.NewPageAsync();
             return (browser, page);
         }
@@ -192,6 +193,9 @@ namespace Servicios.zalvaZo.Models
                     // it every 500 ms for up to 30 s, which is about 60 reads.
                     var endTime = DateTime.UtcNow.AddMilliseconds(maxRUIWaitMs);
                     string rawTexto = "";
+                    // Stays true while no text has been read or the last text read was the
+                    // temporary one.
+                    bool isTemporalTexto = true;
                     while (DateTime.UtcNow < endTime)
                     {
                         try
@@ -211,9 +215,9 @@ namespace Servicios.zalvaZo.Models
                         if (!string.IsNullOrEmpty(rawTexto))
                         {
                             var txtLower = rawTexto.ToLowerInvariant();
-                            bool isTemporalTexto = txtLower.Contains("consultando") ||
-                                                   txtLower.Contains("cargando") ||
-                                                   txtLower.Contains("consultar...");
+                            isTemporalTexto = txtLower.Contains("consultando") ||
+                                              txtLower.Contains("cargando") ||
+                                              txtLower.Contains("consultar...");
                             // A loading word alone is not enough to stop. The text must also
                             // contain one of these final-result markers, such as a not-found
                             // notice, a classification, a confirmation or a source line.
@@ -229,6 +233,11 @@ namespace Servicios.zalvaZo.Models
                         // Without this pause the loop would hammer the page with evaluations.
                         await Task.Delay(500);
                     }
+
+                    // When the 30 s run out with the temporary text still shown, there is no
+                    // result to read. The catch below turns this into the error.
+                    if (isTemporalTexto)
+                        throw new Exception("El resultado RUI siguió en estado temporal tras " + maxRUIWaitMs / 1000 + " s");
 
                     // 7) Extraer el HTML del resultado
                     html = await page.Locator("#ruiResultado").InnerHTMLAsync();

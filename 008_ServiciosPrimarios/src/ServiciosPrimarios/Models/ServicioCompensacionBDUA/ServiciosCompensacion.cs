@@ -198,15 +198,15 @@ namespace ServiciosPrimarios.Models.ServicioCompensacionBDUA
                     // match the latest consult and never pile up.
                     CSql.Execute(conexion, query,
                         new SqlParameter("existeAfiliado", afiliadoCompensacion.ExisteAfiliado),
-                        new SqlParameter("primerApellido", afiliadoCompensacion.PrimerApellido),
-                        new SqlParameter("segundoApellido", afiliadoCompensacion.SegundoApellido),
-                        new SqlParameter("primerNombre", afiliadoCompensacion.PrimerNombre),
-                        new SqlParameter("segundoNombre", afiliadoCompensacion.SegundoNombre),
+                        new SqlParameter("primerApellido", afiliadoCompensacion.PrimerApellido ?? (object)DBNull.Value),
+                        new SqlParameter("segundoApellido", afiliadoCompensacion.SegundoApellido ?? (object)DBNull.Value),
+                        new SqlParameter("primerNombre", afiliadoCompensacion.PrimerNombre ?? (object)DBNull.Value),
+                        new SqlParameter("segundoNombre", afiliadoCompensacion.SegundoNombre ?? (object)DBNull.Value),
                         new SqlParameter("ultimoPeriodo", SqlDbType.Date) { Value = (object?)periodoParsed?.Date ?? DBNull.Value },
-                        new SqlParameter("epsEoc", afiliadoCompensacion.EPSEOC),
-                        new SqlParameter("tipoAfiliacion", afiliadoCompensacion.TipoAfiliacion),
+                        new SqlParameter("epsEoc", afiliadoCompensacion.EPSEOC ?? (object)DBNull.Value),
+                        new SqlParameter("tipoAfiliacion", afiliadoCompensacion.TipoAfiliacion ?? (object)DBNull.Value),
                         new SqlParameter("fechaConsulta", afiliadoCompensacion.FechaConsulta),
-                        new SqlParameter("soporteId", afiliadoCompensacion.SoporteId),
+                        new SqlParameter("soporteId", afiliadoCompensacion.SoporteId ?? (object)DBNull.Value),
                         new SqlParameter("caiId", Id)
                     );
 

@@ -9,8 +9,8 @@ public class ProgramPrueba
     {
         public static void Prueba(string ruta)
         {
-            // ruta is passed unquoted, so spaces split it into several arguments.
-            Process.Start(new ProcessStartInfo("iexplore.exe"){ Arguments = ruta});
+            // ruta goes as one argument of the list, so a path with spaces stays whole.
+            Process.Start(new ProcessStartInfo("iexplore.exe"){ ArgumentList = { ruta } });
             
         }
     }
