@@ -45,7 +45,7 @@ public class SitioWeb : IAsyncLifetime
         Iniciar("006_ServicioszalvaZo", "Servicios.zalvaZo", null, $"--Urls=http://127.0.0.1:{puertoApi}");
         // Partes de 40 bytes: cada archivo de las pruebas llega al cargue en varias partes. Sisbén (DNP) queda sin
         // servicio configurado: su envío al back end falla en el sitio web.
-        Iniciar("003_ZalvaZoWebApp", "ZalvaZoWebApp", _salidaWeb, $"--Urls={Url}", $"--ZalvaZoServices:UrlBase={UrlApi}",
+        Iniciar("ZalvaZoWebApp", "ZalvaZoWebApp", _salidaWeb, $"--Urls={Url}", $"--ZalvaZoServices:UrlBase={UrlApi}",
             $"--PublicIPAddressUrl={Url}/Ping", $"--UploadFiles:Uploads={Uploads}", "--UploadFiles:ChunkSize=40", "--ZalvaZoServices:Dnp=");
         foreach (var puerto in new[] { puertoApi, puertoWeb })
         {
