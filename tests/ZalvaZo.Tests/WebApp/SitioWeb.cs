@@ -42,7 +42,7 @@ public class SitioWeb : IAsyncLifetime
         int puertoApi = PuertoLibre(), puertoWeb = PuertoLibre();
         UrlApi = $"http://127.0.0.1:{puertoApi}/api/";
         Url = $"http://127.0.0.1:{puertoWeb}";
-        Iniciar("006_ServicioszalvaZo", "Servicios.zalvaZo", null, $"--Urls=http://127.0.0.1:{puertoApi}");
+        Iniciar("Servicios.zalvaZo", "Servicios.zalvaZo", null, $"--Urls=http://127.0.0.1:{puertoApi}");
         // Partes de 40 bytes: cada archivo de las pruebas llega al cargue en varias partes. Sisbén (DNP) queda sin
         // servicio configurado: su envío al back end falla en el sitio web.
         Iniciar("ZalvaZoWebApp", "ZalvaZoWebApp", _salidaWeb, $"--Urls={Url}", $"--ZalvaZoServices:UrlBase={UrlApi}",
