@@ -36,9 +36,9 @@ public class VerifyIP : IVerifyIP
         
         if (_httpContext.HttpContext?.User != null && _httpContext.HttpContext.User.Claims.Any())
         {
-            var remoteIp = _httpContext.HttpContext.Connection.RemoteIpAddress!;
+            var remoteIpAddress = _httpContext.HttpContext.Connection.RemoteIpAddress!;
             // Without a remote address (in-process or socket hosting) no address check can pass.
-            var remoteIP = remoteIp?.ToString();
+            var remoteIP = remoteIpAddress?.ToString();
             var authorizedIP = _httpContext.HttpContext.User.Claims
                 .FirstOrDefault(x => x.Type == ClaimTypes.Sid)?.Value?.Decrypt(_jwtSettings.SecretKey);
             var userIP = _httpContext.HttpContext.User.Claims.FirstOrDefault(x => x.Type == "UserIP")?.Value?
@@ -55,7 +55,7 @@ public class VerifyIP : IVerifyIP
                 if (_httpContext.HttpContext.IsLocalRequest()) return true;
                 if (remoteIP == authorizedIP) return true;
                 if (_dbContext == null) return false;
-                var result = IsAuthorized(remoteIp);
+                var result = IsAuthorized(remoteIpAddress);
                 if (!result)
                     _logger.LogWarning(
                         "La IP no está autorizada; remoteIP={remoteIP}; authorizedIP={authorizedIP}; userIP={userIP}; localIP={localIP}; host={host}; user={user}; jwtToken={validToken}",
