@@ -72,7 +72,7 @@ public class RemainingSessionTime : Microsoft.AspNetCore.Components.ComponentBas
     /// async void because timer callbacks cannot be awaited; every exception must be caught inside
     /// or it would end the process.
     /// </summary>
-    private async void OnUpdateTimerHandler(object? x)
+    private async void OnUpdateTimerHandler(object? state)
     {
         // Guards against ticks arriving after disposal or before the cascading values and services
         // are available.
