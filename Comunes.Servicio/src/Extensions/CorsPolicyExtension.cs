@@ -7,8 +7,8 @@ namespace Comunes.Servicio.Extensions
     {
         public static CorsPolicy GetCorsPolicy(this IConfiguration configuration)
         {
-            var originsOut = configuration.GetValue<string>("Origins");
-            var originsSplit = originsOut?.Split(",");
+            var origins = configuration.GetValue<string>("Origins");
+            var originsSplit = origins?.Split(",");
             var builder = new CorsPolicyBuilder();
 
             // A missing "Origins" setting allows any origin; a comma list is used as given,

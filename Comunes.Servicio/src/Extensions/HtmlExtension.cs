@@ -13,23 +13,21 @@ namespace Comunes.Servicio.Extensions
         /// </summary>
         public static RenderFragment ConvertTextToHtmlString(this string text)
         {
-            string[] miLine = text.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            StringBuilder metaDatos = new StringBuilder();
+            string[] lineas = text.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            StringBuilder textoHtml = new StringBuilder();
 
-            foreach (var linea in miLine)
+            foreach (var linea in lineas)
             {
                 if (!string.IsNullOrWhiteSpace(linea))
                 {
-                    metaDatos.AppendLine($"{WebUtility.HtmlEncode(linea)} <br />");
+                    textoHtml.AppendLine($"{WebUtility.HtmlEncode(linea)} <br />");
                 }
             }
 
-            RenderFragment rf = new RenderFragment((builder) =>
+            return new RenderFragment((builder) =>
             {
-                builder.AddMarkupContent(0, metaDatos.ToString());
+                builder.AddMarkupContent(0, textoHtml.ToString());
             });
-
-            return rf;
         }
     }
 }

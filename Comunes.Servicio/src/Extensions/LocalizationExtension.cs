@@ -39,8 +39,7 @@ namespace Comunes.Servicio.Extensions
                     var requestCulture = context.Request.Headers["Accept-Language"].ToString().Split(',').FirstOrDefault();
                     // Without the header, the query string, the cookie and then the default culture decide.
                     if (string.IsNullOrEmpty(requestCulture)) return Task.FromResult<ProviderCultureResult>(null);
-                    ProviderCultureResult result = new ProviderCultureResult(requestCulture, requestCulture);
-                    return Task.FromResult(result);
+                    return Task.FromResult(new ProviderCultureResult(requestCulture, requestCulture));
                 }));
             });
         }

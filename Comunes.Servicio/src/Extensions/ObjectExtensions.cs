@@ -12,18 +12,18 @@ public static class ObjectExtensions
     {
         // Null on either side, or both being the same object, leaves dest untouched.
         if (source == null || dest == null || source == dest) return;
-        var sourceProperties = source.GetType();
-        var destProperties = dest.GetType();
+        var sourceType = source.GetType();
+        var destType = dest.GetType();
         var ignoredPropertiesAux = ignoredProperties?.ToList() ?? new List<string>();
-        // Despite its name, this is the source's public instance properties minus the ignored
-        // names. The names are compared case-sensitively.
-        var destinarionProperties = sourceProperties.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(x => !ignoredPropertiesAux.Contains(x.Name));
+        // The source's public instance properties minus the ignored names. The names are compared
+        // case-sensitively.
+        var sourceProperties = sourceType.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(x => !ignoredPropertiesAux.Contains(x.Name));
         // These are dest's writable public instance properties, minus the same ignored names.
-        var sourcePropertyList = destProperties.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(x => !ignoredPropertiesAux.Contains(x.Name)).Where(x => x.CanWrite);
+        var destinationProperties = destType.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where(x => !ignoredPropertiesAux.Contains(x.Name)).Where(x => x.CanWrite);
 
-        foreach (var sourceProperty in destinarionProperties)
+        foreach (var sourceProperty in sourceProperties)
         {
-            var destinationProperty = sourcePropertyList.FirstOrDefault(x => x.Name == sourceProperty.Name);
+            var destinationProperty = destinationProperties.FirstOrDefault(x => x.Name == sourceProperty.Name);
             // A property is copied only when its type is exactly the same on both sides, so int
             // and int? do not match.
             if (destinationProperty != null && sourceProperty.PropertyType == destinationProperty.PropertyType)

@@ -10,13 +10,13 @@ namespace Comunes.Servicio.Helpers
             var nowTime = DateTime.UtcNow;
             // Milliseconds past the start of the current minute, from 0 to 59999; whole minutes
             // and hours are ignored.
-            int msTo1Sec = nowTime.Second * 1000 + nowTime.Millisecond;
+            int msIntoMinute = nowTime.Second * 1000 + nowTime.Millisecond;
 
             interval = TimeSpan.FromSeconds(checkStatusTimerSeconds);
             // Aligns the first tick to the next multiple of the interval within the minute.
             // Example: interval 15 s at 12:00:07.250 gives 7250 % 15000 = 7250, so dueTime is 7.75
             // s and the first tick falls at 12:00:15. A zero interval makes the modulo NaN.
-            dueTime = interval - TimeSpan.FromMilliseconds(msTo1Sec % interval.TotalMilliseconds);
+            dueTime = interval - TimeSpan.FromMilliseconds(msIntoMinute % interval.TotalMilliseconds);
 
             if (logger != null)
             {

@@ -17,8 +17,7 @@ namespace Comunes.Servicio.Helpers
             if (!(data is IEnumerable))
                 return null;
 
-            var modelType = data.GetType();
-            return GetInnerType(modelType);
+            return GetInnerType(data.GetType());
         }
 
         /// <summary>
@@ -30,25 +29,25 @@ namespace Comunes.Servicio.Helpers
             if (!typeof(IEnumerable).IsAssignableFrom(modelType))
                 return null;
 
-            var types = modelType.GetElementType() ??
+            var innerType = modelType.GetElementType() ??
                        modelType.GenericTypeArguments?.FirstOrDefault();
-            if (types == null)
+            if (innerType == null)
             {
-                var typeInterface = modelType.GetInterfaces();
-                foreach (var tp in typeInterface)
+                var interfaces = modelType.GetInterfaces();
+                foreach (var tp in interfaces)
                 {
                     // Takes the first generic interface found, whose order is not guaranteed by
                     // reflection.
                     if (tp.IsGenericType)
                     {
-                        types = tp.GetGenericArguments()[0];
+                        innerType = tp.GetGenericArguments()[0];
                         break;
                     }
 
                 }
             }
 
-            return types;
+            return innerType;
         }
 
         public static bool JsonDeserialize<TValue>(object data, out TValue deserialized)
@@ -146,13 +145,13 @@ namespace Comunes.Servicio.Helpers
                     // Any ICollection, including dictionaries and lists, is compared by position,
                     // so two dictionaries with the same pairs in a different order count as
                     // different.
-                    if (firstValue is ICollection firstDictionary && secondValue is ICollection secondDictionary)
+                    if (firstValue is ICollection firstCollection && secondValue is ICollection secondCollection)
                     {
-                        if (firstDictionary.Count != secondDictionary.Count)
+                        if (firstCollection.Count != secondCollection.Count)
                             return false;
 
-                        List<object> firstList = firstDictionary.Cast<object>().ToList();
-                        List<object> secondList = secondDictionary.Cast<object>().ToList();
+                        List<object> firstList = firstCollection.Cast<object>().ToList();
+                        List<object> secondList = secondCollection.Cast<object>().ToList();
 
                         for (int i = 0; i < firstList.Count; i++)
                         {
@@ -241,13 +240,11 @@ namespace Comunes.Servicio.Helpers
                 return args
                 .Where(paramAux =>
                 {
-                    Object objeto = paramAux;
-                    return objeto is System.Collections.Generic.KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>;
+                    return paramAux is System.Collections.Generic.KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>;
                 })
                 .Select(paramAux =>
                 {
-                    Object objeto = paramAux;
-                    return (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)objeto;
+                    return (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)paramAux;
                 })
                 .Select(b => b.Value.ToString()).ToArray();
             }
@@ -263,31 +260,29 @@ namespace Comunes.Servicio.Helpers
                 // Key matching ignores case; the first matching pair wins when there are
                 // duplicates.
                 key = key.ToLower();
-                var qq = args
+                var pairs = args
                 .Where(paramAux =>
                 {
-                    Object objeto = paramAux;
-                    if (objeto is System.Collections.Generic.KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)
+                    if (paramAux is System.Collections.Generic.KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)
                     {
-                        var llc = (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)objeto;
-                        return llc.Key.ToLower() == key;
+                        var pair = (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)paramAux;
+                        return pair.Key.ToLower() == key;
                     }
 
                     return false;
                 }
                 ).Select(paramAux =>
                 {
-                    Object objeto = paramAux;
-                    return (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)objeto;
+                    return (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)paramAux;
                 });
 
-                if (!qq.Any())
+                if (!pairs.Any())
                     return false;
 
-                var p = qq.First();
-                if (p.Key != null)
+                var firstPair = pairs.First();
+                if (firstPair.Key != null)
                 {
-                    value = (string)p.Value;
+                    value = (string)firstPair.Value;
                     // A pair holding several values yields them joined with commas.
                     return value != null;
                 }
