@@ -76,13 +76,13 @@ namespace Servicios.zalvaZo.Models
             // That text goes through ValidarTipoError here, and every later step runs only while
             // idError stays 0. No entry of ValidarTipoError knows that text, so a non-numeric
             // value is passed as is (code 100).
-            var resultado = MensajeError.ValidarTipoError(Convert.ToString(tipoIDAConsultar), !int.TryParse(tipoIDAConsultar, out _));
+            var resultado = MensajeError.ValidarTipoError(tipoIDAConsultar, !int.TryParse(tipoIDAConsultar, out _));
             this.idError = resultado.ErrorCodigo;
             this.mensajeErrorDescripcion = resultado.ErrorMensaje;
 
             if (this.idError == 0)
             {
-                resultado = MensajeError.ValidarTipoError(Convert.ToString(ConsultaPaginaPuntajeSisbenPlaywright.ValidarNumeroIdentificacion(numeroDocumento)), false);
+                resultado = MensajeError.ValidarTipoError(ConsultaPaginaPuntajeSisbenPlaywright.ValidarNumeroIdentificacion(numeroDocumento), false);
                 this.idError = resultado.ErrorCodigo;
                 this.mensajeErrorDescripcion = resultado.ErrorMensaje;
             }
@@ -376,14 +376,13 @@ namespace Servicios.zalvaZo.Models
                     string? descripcionGrupoSisbenIV = ExtraerTextoRegex(html, @"background:#1976d2;color:#fff[^>]*>(.*?)</div>");
 
                     // The strong tag after "Municipio Encuesta:" holds the municipality and the div
-                    // that follows it holds the department. The two names below hold them the other
-                    // way round, and the DANE lookup and the record below use them that way.
-                    string? municipioSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>[^<]*</strong></div><div[^>]*>(.*?)</div>");
-                    string? departamentoSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>(.*?)</strong>");
+                    // that follows it holds the department.
+                    string? departamentoSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>[^<]*</strong></div><div[^>]*>(.*?)</div>");
+                    string? municipioSisben = ExtraerTextoRegex(html, @"Municipio Encuesta: <strong>(.*?)</strong>");
 
                     string departamentoSisbenCodigo = "";
                     string municipioSisbenCodigo = "";
-                    MetodosComunes.ObtenerMunicipioyDepartamentoCodigoDANE(municipioSisben, departamentoSisben, ConexionStringActual, ref municipioSisbenCodigo, ref departamentoSisbenCodigo);
+                    MetodosComunes.ObtenerMunicipioyDepartamentoCodigoDANE(departamentoSisben, municipioSisben, ConexionStringActual, ref municipioSisbenCodigo, ref departamentoSisbenCodigo);
 
                     string? vigenciaSisben = ExtraerTextoRegex(html, @"Vigencia hasta <strong>(.*?)</strong>");
 
@@ -432,8 +431,8 @@ namespace Servicios.zalvaZo.Models
                         nacionalidad,
                         grupoSisbenIV,
                         descripcionGrupoSisbenIV,
-                        departamentoSisben,
                         municipioSisben,
+                        departamentoSisben,
                         municipioSisbenCodigo,
                         departamentoSisbenCodigo,
                         vigenciaSisben,
