@@ -3,7 +3,7 @@ namespace ServiciosPrimarios.Models
     public class ResultadoValidacionBDUA
     {
         /// <summary>
-        /// Results store these as plain ints, and ValidacionBDEX writes the literals 1, 2, 4 and 5.
+        /// Results store these as plain ints, and ValidacionBDEX writes 1, 2, 4 and 5.
         /// Renumbering a member silently changes their meaning.
         /// </summary>
         public enum estadoValidacionEnum

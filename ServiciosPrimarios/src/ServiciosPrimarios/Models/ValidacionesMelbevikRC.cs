@@ -184,17 +184,17 @@ namespace ServiciosPrimarios.Models
                     if (infoAfiliadoBDEX.TipoIdentificacion == "" | infoAfiliadoBDEX.NumeroIdentificacion == "")
                     {
                         resultadoValidacion.respuestaDetalladaValidacion = "El afiliado no se encuentra registrado en BDEX";
-                        resultadoValidacion.estadoValidacion = 1;
+                        resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.PosibleProcederAfiliacion;
                     }
                     else if (infoAfiliadoBDEX.Estado == "ACTIVO")
                     {
                         resultadoValidacion.respuestaDetalladaValidacion = "El afiliado se encuentra Activo en BDEX";
-                        resultadoValidacion.estadoValidacion = 2;
+                        resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.NoPosibleProcederAfiliacion;
                     }
                     else
                     {
                         resultadoValidacion.respuestaDetalladaValidacion = "El afiliado se encuentra " + infoAfiliadoBDEX.Estado + " en BDEX";
-                        resultadoValidacion.estadoValidacion = 1;
+                        resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.PosibleProcederAfiliacion;
                     }
                 }
                 else
@@ -205,14 +205,14 @@ namespace ServiciosPrimarios.Models
                     {
 
                         resultadoValidacion.respuestaDetalladaValidacion = mensajeError.ErrorMensaje;
-                        resultadoValidacion.estadoValidacion = 5; //Error Login 
+                        resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.ErrorLogin; //Error Login 
                         resultadoValidacion.bloquearParametrosAdres = true; // No permite Continuar con las validaciones internas de ADRES por lo que no podrá guardar el registro y no se permitirá cerrar el modal de validaciones AntesAfiliacion por lo que se bloqueará la afiliación    
                     }
                     else
                     {
                         resultadoValidacion.respuestaDetalladaValidacion = mensajeError.ErrorMensaje;
                         // Every other error code gives status 4, which leaves the enrollment open.
-                        resultadoValidacion.estadoValidacion = 4; //Error validación por lo que no se sabe si se puede o no afiliar y se le sigue dando la opción de afiliar, hacer cobro y que lo rechce ADRES
+                        resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.ErrorValidacion; //Error validación por lo que no se sabe si se puede o no afiliar y se le sigue dando la opción de afiliar, hacer cobro y que lo rechce ADRES
                     }
                 }
             }
@@ -221,13 +221,13 @@ namespace ServiciosPrimarios.Models
                 if (mensajeError.ErrorCodigo == 3 | mensajeError.ErrorCodigo == 11 | mensajeError.ErrorCodigo == 21 | mensajeError.ErrorCodigo == 22 | mensajeError.ErrorCodigo == 23)
                 {
                     resultadoValidacion.respuestaDetalladaValidacion = mensajeError.ErrorMensaje;
-                    resultadoValidacion.estadoValidacion = 5; //Error Login 
+                    resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.ErrorLogin; //Error Login 
                     resultadoValidacion.bloquearParametrosAdres = true; // No permite Continuar con las validaciones internas de ADRES por lo que no podrá guardar el registro y no se permitirá cerrar el modal de validaciones
                 }
                 else
                 {
                     resultadoValidacion.respuestaDetalladaValidacion = mensajeError.ErrorMensaje;
-                    resultadoValidacion.estadoValidacion = 4; //Error validación por lo que no se sabe si se puede o no afiliar y se le sigue dando la opción de afiliar, hacer cobro y que lo rechce ADRES
+                    resultadoValidacion.estadoValidacion = (int)ResultadoValidacionBDUA.estadoValidacionEnum.ErrorValidacion; //Error validación por lo que no se sabe si se puede o no afiliar y se le sigue dando la opción de afiliar, hacer cobro y que lo rechce ADRES
                 }
 
             }
