@@ -77,7 +77,7 @@ namespace ServiciosPrimarios.Models.ServicioCompensacionBDUA
 
             using (SqlConnection conexion = new SqlConnection(conexionString))
             {
-                List<SqlParameter> para = new List<SqlParameter>{
+                List<SqlParameter> parametros = new List<SqlParameter>{
                     new SqlParameter("TipoDoc", tipoIdentificacion),
                     new SqlParameter("Documento", numeroIdentificacion)
                 };
@@ -86,15 +86,14 @@ namespace ServiciosPrimarios.Models.ServicioCompensacionBDUA
                 // one, only a row consulted at or after that moment counts as a cache hit.
                 if (horaMinimaCache.HasValue)
                 {
-                    para.Add(new SqlParameter("horaMinimaCache", horaMinimaCache));
+                    parametros.Add(new SqlParameter("horaMinimaCache", horaMinimaCache));
                     // The filter is appended after the base WHERE, so it must start with AND. The
                     // parameter is added in the same branch so the query and its parameter list
                     // stay in step.
                     query += " AND cai_FechaConsulta >= @horaMinimaCache";
                 }
 
-                SqlParameter[] parametros = para.ToArray();
-                resultadoConsulta = CSql.Select(conexion, query, parametros);
+                resultadoConsulta = CSql.Select(conexion, query, parametros.ToArray());
             }
 
             return resultadoConsulta;
@@ -156,7 +155,7 @@ namespace ServiciosPrimarios.Models.ServicioCompensacionBDUA
             // ErrorMensaje for emptiness.
             MensajeError resultadoValidacion = MensajeError.ValidarTipoError("", false);
 
-            int? Id =  ObtenerIdAfiliadoCompensacion(afiliadoCompensacion.TipoIdentificacion, afiliadoCompensacion.NumeroIdentificacion, conexionString, ref resultadoValidacion);
+            int Id =  ObtenerIdAfiliadoCompensacion(afiliadoCompensacion.TipoIdentificacion, afiliadoCompensacion.NumeroIdentificacion, conexionString, ref resultadoValidacion);
 
             // Returning here stops any write when the lookup failed, so the -1 id never reaches
             // the UPDATE.
@@ -213,7 +212,7 @@ namespace ServiciosPrimarios.Models.ServicioCompensacionBDUA
                     // eliminar historico existente
                     CSql.Execute(conexion, queryDelete, new SqlParameter("idCai", Id));
                     // insertar nuevo historial
-                    resultadoValidacion = InsertarPeriodosCompensados(Id.Value, afiliadoCompensacion, conexionString);
+                    resultadoValidacion = InsertarPeriodosCompensados(Id, afiliadoCompensacion, conexionString);
 
 
                 }
