@@ -263,7 +263,6 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
         /// </summary>
         public MensajeError procesoLoginAdresXml(string EpsCodigo, string usuarioAdresXml, string claveAdresXml, string ConexionString, int tiempoEsperaActual, ref string html, ref CookieCollection cookie, ref CookieContainer cookieContainer, ref HttpWebResponse httpResponse)
         {
-            PaginaWeb paginaWeb = new PaginaWeb();
             MensajeError mensajeError = MensajeError.ValidarTipoError("", false);
 
             try
@@ -315,14 +314,14 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                             // This boundary text must stay identical to the boundary declared in
                             // the multipart/form-data content type of the POST below. Otherwise
                             // the server cannot split the form fields.
-                            String PARAMETROVIEWSTATEGENERATOR = @"------WebKitFormBoundary9N8fE77e2UaVWZix
+                            String inicioFormulario = @"------WebKitFormBoundary9N8fE77e2UaVWZix
 ";
-                            String CONTENIDOVIEWSTATEGENERATOR = @"
+                            String separadorCampos = @"
 ------WebKitFormBoundary9N8fE77e2UaVWZix
 ";
                             // The closing delimiter ends with "--". It must come last in
                             // paramsPost.
-                            String PARAMETROVIEWSTATEGENERATORF = @"
+                            String finFormulario = @"
 ------WebKitFormBoundary9N8fE77e2UaVWZix--
 ";
 
@@ -349,7 +348,7 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                             string ContenidodnnVariable = "`{`__scdoff`:`1`}";
 
                             // Creando los parámetros...
-                            paramsPost = PARAMETROVIEWSTATEGENERATOR + StylesheetManager + CONTENIDOVIEWSTATEGENERATOR + ScriptManager + separadorScriptManager + CONTENIDOVIEWSTATEGENERATOR + EVENTTARGET + EVENTTARGETContent + CONTENIDOVIEWSTATEGENERATOR + EVENTARGUMENT + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATE + VIEWSTATE + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATEGENERATOR + VIEWSTATEGENERATOR + CONTENIDOVIEWSTATEGENERATOR + KeyVIEWSTATEENCRYPTED + CONTENIDOVIEWSTATEGENERATOR + KeyEVENTVALIDATION + EVENTVALIDATION + CONTENIDOVIEWSTATEGENERATOR + KeyUsername + ContenidoUsername + CONTENIDOVIEWSTATEGENERATOR + KeyPassword + ContenidoPassword + CONTENIDOVIEWSTATEGENERATOR + KeyScrollTop + CONTENIDOVIEWSTATEGENERATOR + KeydnnVariable + ContenidodnnVariable + PARAMETROVIEWSTATEGENERATORF;
+                            paramsPost = inicioFormulario + StylesheetManager + separadorCampos + ScriptManager + separadorScriptManager + separadorCampos + EVENTTARGET + EVENTTARGETContent + separadorCampos + EVENTARGUMENT + separadorCampos + KeyVIEWSTATE + VIEWSTATE + separadorCampos + KeyVIEWSTATEGENERATOR + VIEWSTATEGENERATOR + separadorCampos + KeyVIEWSTATEENCRYPTED + separadorCampos + KeyEVENTVALIDATION + EVENTVALIDATION + separadorCampos + KeyUsername + ContenidoUsername + separadorCampos + KeyPassword + ContenidoPassword + separadorCampos + KeyScrollTop + separadorCampos + KeydnnVariable + ContenidodnnVariable + finFormulario;
 
                             // Peticion POST con parámetros
                             html = PaginaWeb.HacerPostRequestPaginaWeb<string>(UrlLoginAdres, "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, application/x-ms-application, application/x-ms-xbap, application/vnd.ms-xpsdocument, application/xaml+xml, application/x-silverlight, */*", "es", "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 5.1; InfoPath.2; .NET CLR 2.0.50727; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; MS-RTC LM 8)", tiempoEsperaActual, paramsPost, UrlLoginAdres, "multipart/form-data; boundary=----WebKitFormBoundary9N8fE77e2UaVWZix", "no-cache", ref cookie, ref httpResponse, ref cookieContainer, false);
@@ -399,7 +398,6 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
         /// </summary>
         public async Task<MensajeError> procesoLoginAdresXmlPlaywrightAsync(string EpsCodigo, string usuarioAdresXml, string claveAdresXml, string ConexionString, IPage page)
         {
-            string loginPage = UrlLoginAdres;
             MensajeError mensajeError = MensajeError.ValidarTipoError("", false);
 
             try
@@ -412,7 +410,7 @@ namespace Servicios.zalvaZo.Models.ServicioBDUA
                         {
                             // Allows up to 120000 ms, that is 2 minutes, for the login page to
                             // finish loading.
-                            await page.GotoAsync(loginPage, new PageGotoOptions { Timeout = 120000, WaitUntil = WaitUntilState.Load });
+                            await page.GotoAsync(UrlLoginAdres, new PageGotoOptions { Timeout = 120000, WaitUntil = WaitUntilState.Load });
                             string html = await page.ContentAsync();
 
                             // If the page already shows the logout link, the session in this page
