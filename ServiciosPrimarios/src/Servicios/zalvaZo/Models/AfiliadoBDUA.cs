@@ -54,7 +54,7 @@ public class AfiliadoBDUA : GestionCertificados.Models.SolicitudCertificadoBase
         string? segundoApellidoConsultado, string? primerNombreConsultado, string? segundoNombreConsultado, DateTime? fechaNacimientoConsultado,
         string? departamentoConsultado, string? municipioConsultado, string? estadoAfiliacionConsultado, string? entidadAfiliacionConsultado,
         string? regimenAfiliacionConsultado, DateTime? fechaInicioContratacionConsultado, DateTime? fechaFinContratacionConsultado, DateTime? fechaAfiliacionEfectivaConsultado,
-        DateTime? fechaFinalizacionAfiliacionConsultado, string? tipoAfiliadoConsultado, int idMensajeError, string? MensajeError, DateTime? fechaConsulta, string? soporteGuid, int? porcentajeSimilitudFonetica)
+        DateTime? fechaFinalizacionAfiliacionConsultado, string? tipoAfiliadoConsultado, int idMensajeError, string? mensajeError, DateTime? fechaConsulta, string? soporteGuid, int? porcentajeSimilitudFonetica)
     {
         // Only exactly 1 counts as found. Null, 0 or any other number takes the reduced branch.
         if(existeAfiliado == 1)
@@ -79,7 +79,7 @@ public class AfiliadoBDUA : GestionCertificados.Models.SolicitudCertificadoBase
                     FechaFinalizacionAfiliacion = fechaFinalizacionAfiliacionConsultado,
                     TipoAfiliado = tipoAfiliadoConsultado,
                     ErrorCodigo = idMensajeError,
-                    ErrorMensaje = MensajeError,
+                    ErrorMensaje = mensajeError,
                     FechaConsulta = fechaConsulta,
                     SoporteGuid = soporteGuid,
                     PorcentajeSimilitudFonetica = porcentajeSimilitudFonetica
@@ -94,7 +94,7 @@ public class AfiliadoBDUA : GestionCertificados.Models.SolicitudCertificadoBase
                     NumeroIdentificacion = numeroIdentificacionConsultado,
                     ExisteAfiliado = existeAfiliado,
                     ErrorCodigo = idMensajeError,
-                    ErrorMensaje = MensajeError,
+                    ErrorMensaje = mensajeError,
                     FechaConsulta = fechaConsulta,
                     SoporteGuid = soporteGuid
              };
