@@ -24,7 +24,7 @@ public class ConsultasTests
         public Task UploadContentBlobAsync(string content, string filName, string ruta_soporte) => Task.FromResult(Subidos[filName] = content);
         public Task<BlobInfor> GetBlobAsync(string name, string ruta_soporte) => throw new NotSupportedException();
         public Task<IEnumerable<string>> ListBlogsAsync() => throw new NotSupportedException();
-        public Task UploadFileBlobAsync(string content, string fileName) => throw new NotSupportedException();
+        public Task UploadFileBlobAsync(string filePath, string fileName) => throw new NotSupportedException();
         public Task UploadContentBlobBytes(byte[] content, string filName, string ruta_soporte) => throw new NotSupportedException();
         public Task DeleteBlobAsync(string blobName, string carpetaNombre) => throw new NotSupportedException();
     }

@@ -12,7 +12,7 @@ namespace Servicios.zalvaZo.Models.Servicios
         /// <summary>
         /// The first argument is a local file path, not content.
         /// </summary>
-        Task UploadFileBlobAsync(string content, string fileName);
+        Task UploadFileBlobAsync(string filePath, string fileName);
         Task UploadContentBlobAsync(string content, string filName, string ruta_soporte);
         Task UploadContentBlobBytes(Byte[] content, string filName, string ruta_soporte);
         Task DeleteBlobAsync(string blobName, string carpetaNombre);
