@@ -40,10 +40,9 @@ namespace Comunes.Seguridad.API.Extensions
                 c.SwaggerDoc(version, new OpenApiInfo { Title = title, Version = version });
 
                 // Configuración para JWT
-                var securitySchema = "Autenticación HTTP Bearer con un token JWT.";
                 c.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
                 {
-                    Description = securitySchema,
+                    Description = "Autenticación HTTP Bearer con un token JWT.",
                     Type = SecuritySchemeType.Http,
                     Scheme = "Bearer",
                     BearerFormat = "JWT"
@@ -74,8 +73,7 @@ namespace Comunes.Seguridad.API.Extensions
         public static IServiceCollection AddJwtAuthentication<T, TContext>(this IServiceCollection services, IConfiguration configuration, string title, string version = "v1")
             where T : class  where TContext : DbContext
         {
-            var s = services.AddAuthorization();
-            return InternalAddJwtAuthentication<T, TContext>( s, configuration, title, version);
+            return InternalAddJwtAuthentication<T, TContext>(services.AddAuthorization(), configuration, title, version);
         }
 
         // Shared private method for adding JWT authentication
@@ -83,8 +81,7 @@ namespace Comunes.Seguridad.API.Extensions
             where T : class where TContext: DbContext
         {
 
-            var jwtConfSection = configuration.GetSection("JWTSettings");
-            var jwtSettings = jwtConfSection.Get<JWTSettings>();
+            var jwtSettings = configuration.GetSection("JWTSettings").Get<JWTSettings>();
 
 
             // Configurar Swagger

@@ -144,8 +144,7 @@ namespace Comunes.Seguridad.API.Handlers
                 if (user.Usuario?.Modules != null) {
                     foreach (var cod in user.Usuario.Modules)
                     {
-                        var claim = new Claim(ClaimTypes.Role, $"M{cod}");
-                        claims.Add(claim);
+                        claims.Add(new Claim(ClaimTypes.Role, $"M{cod}"));
                     }
                 }
 
@@ -153,8 +152,7 @@ namespace Comunes.Seguridad.API.Handlers
                 {
                     foreach (var cod in user.Usuario.Operations)
                     {
-                        var claim = new Claim(ClaimTypes.Role, $"O{cod}");
-                        claims.Add(claim);
+                        claims.Add(new Claim(ClaimTypes.Role, $"O{cod}"));
                     }
                 }
                 // set session expires
@@ -170,14 +168,14 @@ namespace Comunes.Seguridad.API.Handlers
                 var sessionStart = DateTime.UtcNow;
                 // Next 05:00 UTC cutoff: at 03:00 UTC it is 05:00 the same day, at 06:00 UTC it is
                 // 05:00 the next day. No token outlives it.
-                var now = DateTime.UtcNow.AddHours(-5).AddDays(1).Date.AddHours(5);
+                var maxExpDate = DateTime.UtcNow.AddHours(-5).AddDays(1).Date.AddHours(5);
                 // With no positive lifetime the token runs until the cutoff.
-                var expDate = expirationTime > 0 ? sessionStart.AddMinutes(expirationTime) : now;
-                _logger.LogInformation("expTime={expTime}; maxExpTime={maxExpTime}; minTime={minTime}", expDate, now, new DateTime(Math.Min(expDate.Ticks, now.Ticks)));
+                var expDate = expirationTime > 0 ? sessionStart.AddMinutes(expirationTime) : maxExpDate;
+                _logger.LogInformation("expTime={expTime}; maxExpTime={maxExpTime}; minTime={minTime}", expDate, maxExpDate, new DateTime(Math.Min(expDate.Ticks, maxExpDate.Ticks)));
                 // Example: a 600-minute lifetime starting 22:00 UTC would end 08:00, so it is cut
                 // to 05:00. The result stays UTC, so the token's exp is not shifted by the server's
                 // time zone.
-                expDate = new DateTime(Math.Min(expDate.Ticks, now.Ticks), DateTimeKind.Utc);
+                expDate = new DateTime(Math.Min(expDate.Ticks, maxExpDate.Ticks), DateTimeKind.Utc);
 
                 // Only the first configured issuer and audience are written into the token, while
                 // validation accepts any listed one.

@@ -115,10 +115,10 @@ namespace Comunes.Seguridad.API.Helpers
                     var login = _tokensManager.FindToken(user.Identity);
                     if (login is not null)
                     {
-                        var _tokenProvider = context.RequestServices.GetService<TokenProvider>();
-                        if (_tokenProvider?.JWTToken == null)
+                        var tokenProvider = context.RequestServices.GetService<TokenProvider>();
+                        if (tokenProvider?.JWTToken == null)
                         {
-                            _tokenProvider?.SetupTokens(login);
+                            tokenProvider?.SetupTokens(login);
                         }
                     }
                 }
@@ -139,7 +139,7 @@ namespace Comunes.Seguridad.API.Helpers
                         var redirectUrl = context.GetRedirectUrl("Login", _logger);
                         message = "Usuario no autorizado.";
                         _logger.LogError(ex, "Error in LoginMiddleware.Invoke: {message}. Redirect a {redirectUrl}", message, redirectUrl);
-                        context.Response.StatusCode = 401;
+                        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                         if (path.Contains("/Identity/Account/Login"))
                         {
                             context.Response.Redirect(redirectUrl);

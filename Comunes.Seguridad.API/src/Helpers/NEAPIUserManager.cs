@@ -120,7 +120,7 @@ namespace Comunes.Seguridad.API.Helpers
             var operations = GetPermissionIds(usuario.UsuarioId, "ope_id");
             var modules = GetPermissionIds(usuario.UsuarioId, "mod_id");
 
-            var appUser = new NEUser
+            var neUser = new NEUser
             {
                 Id = usuario.UsuarioId,
                 Login = usuario.Login,
@@ -138,7 +138,7 @@ namespace Comunes.Seguridad.API.Helpers
                 LastRequestTime = DateTime.UtcNow
             };
 
-            return new ApplicationUser(usuario.Login, appUser, 1);
+            return new ApplicationUser(usuario.Login, neUser, 1);
         }
 
         private int[] GetPermissionIds(int userId, string idColumn)

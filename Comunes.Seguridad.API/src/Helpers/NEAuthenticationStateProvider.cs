@@ -63,10 +63,10 @@ namespace Comunes.Seguridad.API.Helpers
 			if (_revalidationInterval < TimeSpan.FromMilliseconds(1))
 			{
 				_logger.LogDebug("loginToken is null or expired");
-				// Despite the variable name, the setting is read as minutes; zero or negative
-				// values fall back to 30, so 0 gives a 30-minute interval.
-				double segundos = _configuration.GetValue("Session:ExpireSessionMinutes", 30.0);
-				_revalidationInterval = TimeSpan.FromMinutes(segundos > 0 ? segundos : 30.0);
+				// The setting is read as minutes; zero or negative values fall back to 30, so 0
+				// gives a 30-minute interval.
+				double minutos = _configuration.GetValue("Session:ExpireSessionMinutes", 30.0);
+				_revalidationInterval = TimeSpan.FromMinutes(minutos > 0 ? minutos : 30.0);
 			}
 			// Unsubscribed in Dispose so the provider does not stay referenced by its own event
 			// after disposal.

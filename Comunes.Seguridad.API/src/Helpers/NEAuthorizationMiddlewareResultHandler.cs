@@ -33,7 +33,7 @@ namespace Comunes.Seguridad.API.Helpers
 			// hiding that the resource exists.
 			if (authorizeResult.Forbidden && authorizeResult.AuthorizationFailure!.FailedRequirements.OfType<Show404Requirement>().Any())
 			{
-				context.Response.StatusCode = 404;
+				context.Response.StatusCode = StatusCodes.Status404NotFound;
 				return;
 			}
 

@@ -38,7 +38,7 @@ public class TokensManager : IDisposable
     private readonly IConfiguration _configuration;
     private readonly IDistributedCache _distributedCache;
     private readonly System.Threading.Timer _timer;
-    private const string _tokenPrefix = "-Token";
+    private const string _tokenSuffix = "-Token";
     private bool _disposed = false;
     #endregion Private Fields
 
@@ -69,8 +69,7 @@ public class TokensManager : IDisposable
         {
             // Accepts either a raw token or an Authorization header value; only the in-memory
             // dictionary is searched, not the distributed cache.
-            var login = FindToken(jwtToken.Replace("Bearer ", ""));
-            return GetUser(login);
+            return GetUser(FindToken(jwtToken.Replace("Bearer ", "")));
         }
         return null;
     }
@@ -103,9 +102,7 @@ public class TokensManager : IDisposable
     /// <returns></returns>
     public LoginToken? FindToken(IIdentity identity)
     {
-        var guid = FindGuid(identity);
-        var retValue = FindToken(guid);
-        return retValue;
+        return FindToken(FindGuid(identity));
     }
 
     public LoginToken? FindToken(Guid? guid)
@@ -182,7 +179,7 @@ public class TokensManager : IDisposable
             {
                 AbsoluteExpiration = loginToken.Expiration
             };
-            _distributedCache.Set(loginToken.Guid + _tokenPrefix, Encoding.UTF8.GetBytes(json), cacheEntryOptions);
+            _distributedCache.Set(loginToken.Guid + _tokenSuffix, Encoding.UTF8.GetBytes(json), cacheEntryOptions);
         }
         return retValue;
     }
@@ -205,7 +202,7 @@ public class TokensManager : IDisposable
         // The cache entry is removed even without an in-memory entry (after a restart or on
         // another node), so FindToken cannot rebuild the session from it.
         var retValue = Tokens.TryRemove(guidString, out LoginToken? loginToken);
-        _distributedCache.Remove(guidString + _tokenPrefix);
+        _distributedCache.Remove(guidString + _tokenSuffix);
         _logger.LogInformation("RemoveToken {guid} para el usuario {user}; ret={ret}; ThreadId={ThreadId}; ProcessId={ProcessId}", loginToken?.Guid, loginToken?.UserName, retValue, Environment.CurrentManagedThreadId, Environment.ProcessId);
         return retValue;
     }
@@ -231,7 +228,7 @@ public class TokensManager : IDisposable
         // Removes cache entries first, since keys are needed before the dictionary is cleared.
         foreach (var item in Tokens)
         {
-            _distributedCache.Remove(item.Key + _tokenPrefix);
+            _distributedCache.Remove(item.Key + _tokenSuffix);
         }
         Tokens.Clear();
     }
@@ -244,7 +241,7 @@ public class TokensManager : IDisposable
         {
             if (guid is not null)
             {
-                var json = _distributedCache.Get(guid + _tokenPrefix);
+                var json = _distributedCache.Get(guid + _tokenSuffix);
                 if (json is not null)
                 {
                     return CreateLoginToken(Encoding.UTF8.GetString(json));
@@ -285,13 +282,11 @@ public class TokensManager : IDisposable
             {
                 if (claim.Value.StartsWith("M"))
                 {
-                    var value = int.Parse(claim.Value["M".Length..]);
-                    neUser.Modules.Add(value);
+                    neUser.Modules.Add(int.Parse(claim.Value["M".Length..]));
                 }
                 else if (claim.Value.StartsWith("O"))
                 {
-                    var value = int.Parse(claim.Value["O".Length..]);
-                    neUser.Operations.Add(value);
+                    neUser.Operations.Add(int.Parse(claim.Value["O".Length..]));
                 }
             }
         }
@@ -333,7 +328,7 @@ public class TokensManager : IDisposable
             var retValue = Tokens.TryRemove(item.Key, out LoginToken? loginToken);
             if (retValue)
             {
-                _distributedCache.Remove(item.Key + _tokenPrefix);
+                _distributedCache.Remove(item.Key + _tokenSuffix);
             }
             _logger.LogInformation("Se eliminó el token expirado {value}; retValue={retValue}", item.Value, retValue);
         }

@@ -22,7 +22,6 @@ public class ValidateHeaderHandler(ILogger<ValidateHeaderHandler> logger, TokenP
     /// <returns>A task that represents the asynchronous operation.</returns>
     protected async override Task<HttpResponseMessage> SendAsync(HttpRequestMessage requestMessage, CancellationToken cancellationToken)
     {
-        var logger = _logger;
         // Seeds the provider only once; a token already present is kept even if the request
         // carries another one.
         if (_tokenProvider.JWTToken is null)
@@ -42,7 +41,7 @@ public class ValidateHeaderHandler(ILogger<ValidateHeaderHandler> logger, TokenP
                 }
             }
         }
-        SetupRequestHeaders("ValidateHeaderHandler.SendAsync", requestMessage, _tokenProvider.JWTToken, logger, null);
+        SetupRequestHeaders("ValidateHeaderHandler.SendAsync", requestMessage, _tokenProvider.JWTToken, _logger, null);
 
         var requestResult = await base.SendAsync(requestMessage, cancellationToken);
         _logger.LogDebug("Haciendo requestMessage de tipo {requestMessage} a {url}; statusCode={statusCode}", requestMessage.Method, requestMessage.RequestUri, requestResult.StatusCode);

@@ -127,6 +127,6 @@ public static class VerificarPermisos<TRol> where TRol : Enum
     public static bool Autorizado(List<int> roles, int value)
     {
         // A stored role of 0 grants every value.
-        return roles.Any(x => x == 0 || x == value);
+        return roles.Any(x => x == (int)TipoPrivilegio.Todo || x == value);
     }
 }

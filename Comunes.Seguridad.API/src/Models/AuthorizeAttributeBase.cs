@@ -16,8 +16,7 @@ namespace Comunes.Seguridad.API.Models
 
         public static string GetRolesFromParameters<T>(string prefix, params T[] values) where T : Enum
         {
-            var ids = values.Select(x => $"{(int)(object)x}");
-            return prefix + string.Join($",{prefix}", ids);
+            return prefix + string.Join($",{prefix}", values.Select(x => $"{(int)(object)x}"));
         }
     }
 }
