@@ -250,29 +250,29 @@ namespace EVDANO.CLib.Data {
             for (int j = 0; j < table.Rows.Count; j++) {
                 DataRow row = table.Rows[j];
                 var firstCell = true;
-                string rowBuilder = "";
+                string rowText = "";
 
                 foreach (DataColumn column in table.Columns) {
                     if (!firstCell) {
-                        rowBuilder += (separator);
+                        rowText += (separator);
                     }
                     firstCell = false;
                     if (row[column] is System.DateTime fecha) {
-                        rowBuilder += fecha.ToString("dd/MM/yyyy");
+                        rowText += fecha.ToString("dd/MM/yyyy");
                     }
                     else {
-                        rowBuilder += (row[column].ToString());
+                        rowText += (row[column].ToString());
                     }
                 }
 
-                if (builder.Length + rowBuilder.Length < builder.Capacity) {
-                    builder.Append(rowBuilder);
+                if (builder.Length + rowText.Length < builder.Capacity) {
+                    builder.Append(rowText);
                     builder.AppendLine();
                 }
                 else {
                     writer.Write(builder.ToString());
                     builder = new System.Text.StringBuilder(capacidad);//Crea un nuevo buffer
-                    builder.Append(rowBuilder);
+                    builder.Append(rowText);
                     builder.AppendLine();
                 }
             }

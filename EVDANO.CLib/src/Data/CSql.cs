@@ -102,10 +102,10 @@ namespace EVDANO.CLib.Data {
             OpenConnection(command.Connection);
 
             SqlDataAdapter adapter = new SqlDataAdapter(command);
-            DataSet table = new DataSet();
-            adapter.Fill(table);
+            DataSet dataSet = new DataSet();
+            adapter.Fill(dataSet);
 
-            return table;
+            return dataSet;
         }
 
         public static DataSet SelectSet(SqlConnection connection, string query, CommandType commandType, SqlTransaction tran, int timeout, params SqlParameter[] parameters) {

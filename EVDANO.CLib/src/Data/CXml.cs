@@ -13,11 +13,11 @@ namespace EVDANO.CLib.Data
         /// </summary>
         public static string searchUrlInSitemap(string path, string nombreAtributo, string valorAtributo) {
             return
-                (from qr in XElement.Load(path).Descendants()
-                 where qr.Attribute(nombreAtributo) != null && qr.Attribute(nombreAtributo).Value == valorAtributo
+                (from element in XElement.Load(path).Descendants()
+                 where element.Attribute(nombreAtributo) != null && element.Attribute(nombreAtributo).Value == valorAtributo
                  select new {
-                     title = (string)qr.Attribute("title"),
-                     url = qr.Attribute("url").Value
+                     title = (string)element.Attribute("title"),
+                     url = element.Attribute("url").Value
                  }).FirstOrDefault()?.url;
         }
     }
