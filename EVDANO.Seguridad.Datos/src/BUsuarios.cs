@@ -474,17 +474,17 @@ namespace EVDANO.Seguridad.Datos
 					// Each group gets its own insert on the same command and transaction, with
 					// typed Int parameters. A group listed twice is inserted twice.
 					string strQuery = "INSERT INTO SEG_UGR_USUARIOGRUPO (USU_ID,GRU_ID) VALUES(@usuario,@grupo)";
-					foreach (int value in grupos)
+					foreach (int grupo in grupos)
 					{
 						command.Parameters.Clear();
 						command.CommandText = strQuery;
 						command.CommandType = CommandType.Text;
-						SqlParameter parametro1 = new SqlParameter("@usuario", SqlDbType.Int);
-						SqlParameter parametro2 = new SqlParameter("@grupo", SqlDbType.Int);
-						parametro1.Value = idUsuario;
-						parametro2.Value = value;
-						command.Parameters.Add(parametro1);
-						command.Parameters.Add(parametro2);
+						SqlParameter parametroUsuario = new SqlParameter("@usuario", SqlDbType.Int);
+						SqlParameter parametroGrupo = new SqlParameter("@grupo", SqlDbType.Int);
+						parametroUsuario.Value = idUsuario;
+						parametroGrupo.Value = grupo;
+						command.Parameters.Add(parametroUsuario);
+						command.Parameters.Add(parametroGrupo);
 						command.ExecuteNonQuery();
 					}
 				}
@@ -632,9 +632,9 @@ namespace EVDANO.Seguridad.Datos
 				comando.CommandType = CommandType.Text;
 				comando.Connection = Conexion;
 				// The parameter is typed varchar(20); longer codes are cut to that size.
-				SqlParameter parametro1 = new SqlParameter("@campoVerificacion", SqlDbType.VarChar, 20);
-				parametro1.Value = codigoVerificacion;
-				comando.Parameters.Add(parametro1);
+				SqlParameter parametroCampoVerificacion = new SqlParameter("@campoVerificacion", SqlDbType.VarChar, 20);
+				parametroCampoVerificacion.Value = codigoVerificacion;
+				comando.Parameters.Add(parametroCampoVerificacion);
 				SqlDataAdapter adaptador = new SqlDataAdapter(comando);
 				adaptador.Fill(dtDatosUsuario);
                 // Loads the unit types lazily, once, if they were not loaded at registration.
@@ -748,9 +748,9 @@ namespace EVDANO.Seguridad.Datos
 				comando.Connection = Conexion;
 				// Int parameter; the LEFT JOIN keeps users without an origin, with flags
 				// defaulting to 1.
-				SqlParameter parametro1 = new SqlParameter("@usuario", SqlDbType.Int);
-				parametro1.Value = idUsuario;
-				comando.Parameters.Add(parametro1);
+				SqlParameter parametroUsuario = new SqlParameter("@usuario", SqlDbType.Int);
+				parametroUsuario.Value = idUsuario;
+				comando.Parameters.Add(parametroUsuario);
 				SqlDataAdapter adaptador = new SqlDataAdapter(comando);
 				adaptador.Fill(dtDatosUsuario);
                 CheckTiposUnidad();
@@ -775,7 +775,7 @@ namespace EVDANO.Seguridad.Datos
 		public DataTable leerUsuarioGrupos(long usuario)
 		{
 			Conexion = CConexion.conexion();
-			DataTable dtDatosUsuario = new DataTable();
+			DataTable dtGruposUsuario = new DataTable();
 			string query = "SELECT USU_ID, GRU_ID FROM SEG_UGR_USUARIOGRUPO where USU_ID=@usuario";
 			try
 			{
@@ -784,11 +784,11 @@ namespace EVDANO.Seguridad.Datos
 				comando.CommandType = CommandType.Text;
 				comando.Connection = Conexion;
 				// The long id is sent as SQL Int, so values outside the int range cannot be sent.
-				SqlParameter parametro1 = new SqlParameter("@usuario", SqlDbType.Int);
-				parametro1.Value = usuario;
-				comando.Parameters.Add(parametro1);
+				SqlParameter parametroUsuario = new SqlParameter("@usuario", SqlDbType.Int);
+				parametroUsuario.Value = usuario;
+				comando.Parameters.Add(parametroUsuario);
 				SqlDataAdapter adaptador = new SqlDataAdapter(comando);
-				adaptador.Fill(dtDatosUsuario);
+				adaptador.Fill(dtGruposUsuario);
 			}
 			catch (Exception ex)
 			{
@@ -799,7 +799,7 @@ namespace EVDANO.Seguridad.Datos
 				Conexion.Close();
 			}
 
-			return dtDatosUsuario;
+			return dtGruposUsuario;
 
 		}
 
