@@ -51,7 +51,7 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 	/// The data grid reference wins when both exist; the result is null until a grid has rendered
 	/// and its reference was captured.
 	/// </summary>
-	protected ICargueArchivosGridBase? CargueArchivosGridBase => (ICargueArchivosGridBase?)CargueArchivosDataGrid ?? (ICargueArchivosGridBase?)CargueArchivosDxGrid;
+	protected ICargueArchivosGridBase? CargueArchivosGridBase => (ICargueArchivosGridBase?)CargueArchivosDataGrid ?? CargueArchivosDxGrid;
 
 	public ObservableCollection<CargueArchivo>? CargueArchivosList => CargueArchivosGridBase?.CargueArchivosList;
 
@@ -350,8 +350,7 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 			// opening.
 			if (ProcesoTipos == null)
 			{
-				List<ComboInfoOperation>? procesoTipos = Service?.GetProcesoTipos();
-				ProcesoTipos = procesoTipos;
+				ProcesoTipos = Service?.GetProcesoTipos();
 			}
 		}
 	}
@@ -626,8 +625,7 @@ public class CargueArchivosPopup : ComponentBase<CargueArchivosPopup, ZalvaZoWeb
 			Logger?.LogTrace("Visible");
 			if (ProcesoTipos == null)
 			{
-				List<ComboInfoOperation>? procesoTipos = Service?.GetProcesoTipos();
-				ProcesoTipos = procesoTipos;
+				ProcesoTipos = Service?.GetProcesoTipos();
 			}
 			ProcesoTipo = null;
 

@@ -52,8 +52,7 @@ namespace ZalvaZoWebApp.Components
             }
             endPoint += "Procesos/GetDxProcesoLista";
 
-            LoadResult LoadResult = await LoadCustomData(endPoint, options, cancellationToken);
-            return LoadResult;
+            return await LoadCustomData(endPoint, options, cancellationToken);
         } //ObtenerProcesoLista
 
         /// <summary>
@@ -146,7 +145,7 @@ namespace ZalvaZoWebApp.Components
             builder.AddComponentParameter(20, "PagerNavigationMode", PagerNavigationMode.Auto);
             builder.AddComponentParameter(21, "PagerAllDataRowsItemVisible", false);
             // The all-rows pager item is hidden, so a page never holds more than 200 rows.
-            builder.AddComponentParameter(22, "PagerAllowedPageSizes", (IEnumerable<int>)new[] { 10, 20, 50, 100, 200 });
+            builder.AddComponentParameter(22, "PagerAllowedPageSizes", new[] { 10, 20, 50, 100, 200 });
             builder.AddComponentParameter(23, "ShowFilterRow", true);
             builder.AddComponentParameter(24, "ColumnResizeMode", DataGridColumnResizeMode.Component);
             builder.AddAttribute(25, "Columns", (RenderFragment)RenderColumnas);
@@ -217,9 +216,9 @@ namespace ZalvaZoWebApp.Components
                 builder.AddComponentParameter(66, "Field", "Progreso");
                 builder.AddComponentParameter(67, "Caption", "Descargar");
                 builder.AddComponentParameter(68, "Width", "70px");
-                builder.AddComponentParameter(69, "AllowSort", (bool?)false);
+                builder.AddComponentParameter(69, "AllowSort", false);
                 builder.AddComponentParameter(70, "AllowGroup", false);
-                builder.AddComponentParameter(71, "AllowFilter", (bool?)false);
+                builder.AddComponentParameter(71, "AllowFilter", false);
                 builder.AddAttribute(72, "DisplayTemplate", (RenderFragment<object>)(context => b => RenderDescargar(b, context)));
                 builder.CloseComponent();
             }

@@ -51,10 +51,10 @@ public partial class ProcesosDxGrid : ProcesosGridBase<ProcesosDxGrid>
     {
         var stopwatch = NEStopwatch.StartNew();
         Logger?.LogDebug("ExecuteDataSourceHttpRequest for uri={uri}", uri);
-        Stream stream1 = await GetStreamAndCheckData(uri.ToString(), cancellationToken);
+        Stream stream = await GetStreamAndCheckData(uri.ToString(), cancellationToken);
 
         Logger?.LogDebug("ExecuteDataSourceHttpRequest tomó {time}", stopwatch.Elapsed);
-        return (stream1);
+        return stream;
     }
 
     protected virtual void OnPageSizeChanged(int newPageSize)
@@ -76,25 +76,25 @@ public partial class ProcesosDxGrid : ProcesosGridBase<ProcesosDxGrid>
         var stopwatch = NEStopwatch.StartNew();
 
         var responseBody = await response.Content.ReadAsStringAsync();
-        var dataGridMock = await Task.FromResult<DataGrid>(JsonConvert.DeserializeObject<DataGrid>(responseBody));
+        var dataGrid = await Task.FromResult<DataGrid>(JsonConvert.DeserializeObject<DataGrid>(responseBody));
         // Stays -1 when the response has no Data list, so the log can tell "no data" apart from
         // zero rows.
         int count = -1;
-        if (dataGridMock?.Data != null)
+        if (dataGrid?.Data != null)
         {
-            count = dataGridMock.Data.Count;
+            count = dataGrid.Data.Count;
             // The raw response text is compared, so the view refreshes only when the body differs
             // from the previous one.
-            bool b = responseBody != _dataGridText;
+            bool dataChanged = responseBody != _dataGridText;
             _dataGridText = responseBody;
             // Stored only when Data is present, so PagerVisible keeps the last good result.
-            _dataGrid = dataGridMock;
-            if (b)
+            _dataGrid = dataGrid;
+            if (dataChanged)
             {
                 try
                 {
                     Logger?.LogInformation("DataChanged; count={count}; totalCount={TotalCount}; ThreadId={ThreadId}; ProcessId={ProcessId}",
-                        dataGridMock?.Data?.Count, dataGridMock?.TotalCount,Environment.CurrentManagedThreadId,Environment.ProcessId);
+                        dataGrid?.Data?.Count, dataGrid?.TotalCount,Environment.CurrentManagedThreadId,Environment.ProcessId);
 
                     await UpdateViewAsync();
                     Logger?.LogDebug("DataChanged off; ThreadId={ThreadId}; ProcessId={ProcessId}", Environment.CurrentManagedThreadId, Environment.ProcessId);
@@ -104,7 +104,7 @@ public partial class ProcesosDxGrid : ProcesosGridBase<ProcesosDxGrid>
                 }
             }
         }
-        Logger?.LogDebug("Proceso de comparación para {count} registros tomó {time}; count={count}; TotalCount={TotalCount}", dataGridMock?.Data?.Count, stopwatch.Elapsed, count, dataGridMock?.TotalCount);
+        Logger?.LogDebug("Proceso de comparación para {count} registros tomó {time}; count={count}; TotalCount={TotalCount}", dataGrid?.Data?.Count, stopwatch.Elapsed, count, dataGrid?.TotalCount);
     }
 
     protected override void ReloadGrid()

@@ -47,7 +47,7 @@ namespace ZalvaZoWebApp.Components
         protected static readonly IReadOnlyList<string> ProcesoEstadoIntervals = GetProcesoEstadoIntervals();
         protected static IReadOnlyList<string> GetProcesoEstadoIntervals()
         {
-            var values = Enum.GetValues<ProcesoEstado>().Cast<ProcesoEstado>().ToList();
+            var values = Enum.GetValues<ProcesoEstado>().ToList();
             var result = new List<string>();
             // Skip(1) drops the first value Enum.GetValues returns, the member with the lowest
             // underlying value, so it never appears as a filter option.

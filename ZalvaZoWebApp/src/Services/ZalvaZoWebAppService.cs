@@ -53,8 +53,7 @@ namespace ZalvaZoWebApp.Services
             _logger.LogInformation("GetProcesoTipos");
             try
             {
-                var result = _sendService.Send<List<ComboInfoOperation>>(HttpMethod.Get, "Procesos/GetProcesoTipos");
-                return result;
+                return _sendService.Send<List<ComboInfoOperation>>(HttpMethod.Get, "Procesos/GetProcesoTipos");
             }
             catch (Exception ex)
             {

@@ -232,7 +232,7 @@ namespace ZalvaZoWebApp.Pages.LoginPages
                 formBuilder.CloseComponent();
                 formBuilder.AddMarkupContent(41, "\r\n    ");
                 formBuilder.OpenComponent<ValidationSummary>(42);
-                formBuilder.AddComponentParameter(43, "AdditionalAttributes", (IReadOnlyDictionary<string, object>)ResultMessages);
+                formBuilder.AddComponentParameter(43, "AdditionalAttributes", ResultMessages);
                 formBuilder.CloseComponent();
 
                 if (ResultMessageList.Count > 0)
